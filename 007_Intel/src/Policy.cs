@@ -103,7 +103,7 @@ namespace Intel
         #endregion
 
         #region Private members
-        private const string policyUrl = "https://telemetry.example/telemetry-policy/{0}/policy.json";
+        internal const string policyUrl = "https://telemetry.example/telemetry-policy/{0}/policy.json";
         private Stream policyStream = null;
         private TelemetryPolicy masterPolicy = null;
         private string oProxy;
@@ -215,7 +215,7 @@ namespace Intel
                     // A download happens only when forced or when no stream is held yet. A stream
                     // passed to the constructor is parsed as is, but on forceUpdate it is dropped
                     // and replaced by a fresh download.
-                    policyStream = await client.GetStreamAsync(string.Format(policyUrl, telemetryConfig.TelemetryId));
+                    policyStream = await client.GetStreamAsync(string.Format(telemetryConfig.PolicyUrl, telemetryConfig.TelemetryId));
                 }
 
                 //
@@ -388,7 +388,7 @@ namespace Intel
         #endregion
 
         #region Private methods
-        private static async Task<HttpClient> testNetworkConnectionAsync(string proxy = null)
+        private async Task<HttpClient> testNetworkConnectionAsync(string proxy = null)
         {
             try
             {
@@ -403,7 +403,7 @@ namespace Intel
                 //
                 // Test policy...
                 //
-                return loadPolicyFromStream(await client.GetStreamAsync(string.Format(policyUrl, "00000000-1111-2222-3333-444444444444"))) != null ? client : null;
+                return loadPolicyFromStream(await client.GetStreamAsync(string.Format(telemetryConfig.PolicyUrl, "00000000-1111-2222-3333-444444444444"))) != null ? client : null;
             }
             catch (Exception e)
             {

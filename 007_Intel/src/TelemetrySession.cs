@@ -382,7 +382,7 @@ namespace Intel
                 // value passes the file through unchanged.
                 if ((localDict[Telemetry.Attachment_Dictionary_Key_ContentEncoding] == "zlib") || (localDict[Telemetry.Attachment_Dictionary_Key_ContentEncoding] == "gzip"))
                 {
-                    string tmp = Utils.Compress(info.FullName);
+                    string tmp = Utils.Compress(info.FullName, localDict[Telemetry.Attachment_Dictionary_Key_ContentEncoding]);
                     if (string.IsNullOrEmpty(tmp) == true)
                     {
                         Trace.TraceError($"failed to compress file: '{info.FullName}'");

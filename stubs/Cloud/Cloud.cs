@@ -1,0 +1,227 @@
+// STAND-IN: the vendor's servers (telemetry policy, collector and attachment upload; the driver backend),
+// which can't be had here. A small HttpListener console serving a data folder; it keeps what it receives
+// under <data>/received. Start: mono Cloud.exe <port> <data folder>
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+
+namespace Cloud
+{
+    public class CloudServer
+    {
+        private const long PartSize = 5 * 1024 * 1024;
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly string _data;
+        private readonly string _received;
+        public string Self { get; }
+
+        public CloudServer(int port, string dataFolder)
+        {
+            Self = $"http://127.0.0.1:{port}";
+            _data = Path.GetFullPath(dataFolder);
+            _received = Path.Combine(_data, "received");
+            _listener.Prefixes.Add(Self + "/");
+        }
+
+        public static void Main(string[] args)
+        {
+            var cloud = new CloudServer(int.Parse(args[0]), args[1]);
+            cloud.Start();
+            Console.WriteLine($"Cloud stand-in on {cloud.Self}, data in {cloud._data}");
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        public void Start()
+        {
+            foreach (var folder in new[] { "telemetry", "attachments", "uploads" })
+            {
+                Directory.CreateDirectory(Path.Combine(_received, folder));
+            }
+            _listener.Start();
+            new Thread(() =>
+            {
+                while (_listener.IsListening)
+                {
+                    try
+                    {
+                        var context = _listener.GetContext();
+                        ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Stop()
+        {
+            _listener.Stop();
+            _listener.Close();
+        }
+
+        private void Handle(HttpListenerContext context)
+        {
+            var request = context.Request;
+            var response = context.Response;
+            try
+            {
+                byte[] body;
+                using (var memory = new MemoryStream())
+                {
+                    request.InputStream.CopyTo(memory);
+                    body = memory.ToArray();
+                }
+                string path = request.Url.AbsolutePath;
+                Log($"{request.HttpMethod} {request.Url.PathAndQuery}");
+                if (!Route(request, response, path, body))
+                {
+                    Send(response, 404, "not found");
+                }
+            }
+            catch (Exception e)
+            {
+                Log($"error: {e}");
+                Send(response, 500, e.Message);
+            }
+        }
+
+        private bool Route(HttpListenerRequest request, HttpListenerResponse response, string path, byte[] body)
+        {
+            if (path.StartsWith("/telemetry-policy/") && path.EndsWith("/policy.json"))
+            {
+                Send(response, 200, File.ReadAllText(Path.Combine(_data, "policy.json")).Replace("{self}", Self), "application/json");
+                return true;
+            }
+            if (path == "/v1/data" || path.StartsWith("/direct/"))
+            {
+                if (!SignatureIsValid(request, body))
+                {
+                    Send(response, 401, "bad signature");
+                    return true;
+                }
+                var json = JObject.Parse(Gunzip(body));
+                switch (path)
+                {
+                    case "/v1/data":
+                        File.WriteAllText(Path.Combine(_received, "telemetry", request.Headers["X-Intel-Telemetry-Pid"] + ".json"), json.ToString());
+                        Send(response, 200, "{\"error\":false}", "application/json");
+                        return true;
+                    case "/direct/s":
+                    case "/direct/m":
+                        var attachment = json["attachment"];
+                        string name = (string)attachment["g"] + (string.IsNullOrEmpty((string)attachment["e"]) ? "" : "." + (string)attachment["e"]);
+                        File.WriteAllText(Path.Combine(_received, "attachments", (string)attachment["g"] + ".meta.json"), json.ToString());
+                        var answer = new JObject { ["error"] = false, ["bucket"] = "received", ["path"] = name, ["expires"] = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds() };
+                        if (path == "/direct/s")
+                        {
+                            answer["url"] = $"{Self}/upload/{name}";
+                        }
+                        else
+                        {
+                            long parts = Math.Max(1, (long)attachment["sz"] / PartSize);
+                            answer["id"] = Guid.NewGuid().ToString();
+                            answer["urls"] = new JArray(Enumerable.Range(1, (int)parts).Select(i => $"{Self}/upload/{name}?part={i}"));
+                        }
+                        Send(response, 200, answer.ToString(), "application/json");
+                        return true;
+                    case "/direct/c":
+                        string target = Path.Combine(_received, "attachments", Path.GetFileName((string)json["path"]));
+                        var etags = json["parts"].Select(t => ((string)t).Trim('"')).ToList();
+                        using (var output = File.Create(target))
+                        {
+                            for (int i = 1; i <= etags.Count; i++)
+                            {
+                                string part = Path.Combine(_received, "uploads", Path.GetFileName((string)json["path"]) + ".part" + i);
+                                var partBytes = File.ReadAllBytes(part);
+                                if (Md5(partBytes) != etags[i - 1])
+                                {
+                                    throw new InvalidDataException($"part {i} does not match its ETag");
+                                }
+                                output.Write(partBytes, 0, partBytes.Length);
+                                File.Delete(part);
+                            }
+                        }
+                        response.AddHeader("ETag", "\"" + Md5(etags.SelectMany(HexToBytes).ToArray()) + "-" + etags.Count + "\"");
+                        Send(response, 200, "{\"error\":false}", "application/json");
+                        return true;
+                    case "/direct/a":
+                        foreach (var part in Directory.GetFiles(Path.Combine(_received, "uploads"), Path.GetFileName((string)json["path"]) + ".part*"))
+                        {
+                            File.Delete(part);
+                        }
+                        Send(response, 200, "{\"error\":false}", "application/json");
+                        return true;
+                }
+                return false;
+            }
+            if (path.StartsWith("/upload/") && request.HttpMethod == "PUT")
+            {
+                string name = Path.GetFileName(path);
+                string part = request.QueryString["part"];
+                string file = part == null ? Path.Combine(_received, "attachments", name) : Path.Combine(_received, "uploads", name + ".part" + part);
+                File.WriteAllBytes(file, body);
+                response.AddHeader("ETag", "\"" + Md5(body) + "\"");
+                Send(response, 200, "");
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// The SDK signs the gzipped body with HMAC-SHA256 keyed with post id + telemetry id + user agent.
+        /// </summary>
+        private static bool SignatureIsValid(HttpListenerRequest request, byte[] body)
+        {
+            string key = request.Headers["X-Intel-Telemetry-Pid"] + request.Headers["X-Intel-Telemetry-Tid"] + request.UserAgent;
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(key)))
+            {
+                return Convert.ToBase64String(hmac.ComputeHash(body)) == request.Headers["X-Intel-Telemetry-Sig"];
+            }
+        }
+
+        private static string Gunzip(byte[] body)
+        {
+            using (var gzip = new GZipStream(new MemoryStream(body), CompressionMode.Decompress))
+            using (var reader = new StreamReader(gzip, Encoding.UTF8))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        private static string Md5(byte[] data)
+        {
+            using (var md5 = MD5.Create())
+            {
+                return string.Concat(md5.ComputeHash(data).Select(b => b.ToString("x2")));
+            }
+        }
+
+        private static IEnumerable<byte> HexToBytes(string hex) => Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16));
+
+        private static void Send(HttpListenerResponse response, int status, string text, string contentType = "text/plain")
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            response.StatusCode = status;
+            response.ContentType = contentType;
+            response.ContentLength64 = bytes.Length;
+            response.OutputStream.Write(bytes, 0, bytes.Length);
+            response.Close();
+        }
+
+        private void Log(string line)
+        {
+            lock (_listener)
+            {
+                File.AppendAllText(Path.Combine(_received, "requests.log"), $"{DateTime.Now:O} {line}{Environment.NewLine}");
+            }
+        }
+    }
+}
