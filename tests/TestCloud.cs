@@ -13,14 +13,19 @@ namespace Tests
     public sealed class TestCloud : IDisposable
     {
         public static readonly string Root = FindRoot();
-        public int Port { get; } = FreePort();
+        /// <summary>
+        /// The port tests/App.config points the programs' addresses at.
+        /// </summary>
+        public const int ConfiguredPort = 18390;
+        public int Port { get; }
         public string Data { get; } = NewFolder();
         public string Self => $"http://127.0.0.1:{Port}";
         public string PolicyUrl => Self + "/telemetry-policy/{0}/policy.json";
         private readonly CloudServer _server;
 
-        public TestCloud()
+        public TestCloud(int port = 0)
         {
+            Port = port == 0 ? FreePort() : port;
             foreach (var file in Directory.GetFiles(Path.Combine(Root, "stubs", "Cloud", "data"), "*", SearchOption.AllDirectories))
             {
                 var target = Path.Combine(Data, file.Substring(Path.Combine(Root, "stubs", "Cloud", "data").Length + 1));

@@ -162,6 +162,21 @@ namespace Cloud
                 }
                 return false;
             }
+            if (path.StartsWith("/files/"))
+            {
+                string file = Path.Combine(_data, "files", Path.GetFileName(Uri.UnescapeDataString(path)));
+                if (!File.Exists(file))
+                {
+                    return false;
+                }
+                var bytes = File.ReadAllBytes(file);
+                response.StatusCode = 200;
+                response.ContentType = "application/octet-stream";
+                response.ContentLength64 = bytes.Length;
+                response.OutputStream.Write(bytes, 0, bytes.Length);
+                response.Close();
+                return true;
+            }
             if (path.StartsWith("/upload/") && request.HttpMethod == "PUT")
             {
                 string name = Path.GetFileName(path);

@@ -610,7 +610,7 @@ namespace DSASharedCore.Helpers
             try
             {
                 using (var client = new System.Net.WebClient())
-                using (client.OpenRead("http://google.com/generate_204")) // use HTTP (not HTTPS) for quicker generate_204 response
+                using (client.OpenRead(System.Configuration.ConfigurationManager.AppSettings["InternetProbeUrl"] ?? "http://google.com/generate_204")) // use HTTP (not HTTPS) for quicker generate_204 response
                     return true;
             }
             catch

@@ -1,0 +1,23 @@
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// Writes the registry (kept by Mono under MONO_REGISTRY_PATH) the way Windows or the program would.
+    /// </summary>
+    public static class TestRegistry
+    {
+        public static void Set(string keyPath, string valueName, object value)
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(keyPath))
+            {
+                key.SetValue(valueName, value);
+            }
+        }
+
+        public static void Delete(string keyPath) => Registry.LocalMachine.DeleteSubKeyTree(keyPath, false);
+    }
+}
