@@ -19,5 +19,18 @@ namespace Tests
         }
 
         public static void Delete(string keyPath) => Registry.LocalMachine.DeleteSubKeyTree(keyPath, false);
+
+        /// <summary>
+        /// Loads the Machine stand-in's data, with no devices left from earlier tests, and sets the log folder.
+        /// </summary>
+        public static string LoadMachine()
+        {
+            Delete(@"SYSTEM\CurrentControlSet\Enum");
+            Machine.MachineLoader.Load(System.IO.Path.Combine(TestCloud.Root, "stubs", "Machine", "machine.json"));
+            Delete(DSASharedCore.Helpers.Common.IDSA_SETTINGS_KEY);
+            var logs = TestCloud.NewFolder();
+            Set(DSASharedCore.Helpers.Common.IDSA_SETTINGS_KEY, "LogDirectory", logs);
+            return logs;
+        }
     }
 }

@@ -162,6 +162,42 @@ namespace Cloud
                 }
                 return false;
             }
+            if (path == "/generate_204")
+            {
+                Send(response, 204, "");
+                return true;
+            }
+            var route = path.Trim('/').Split('/');
+            if (route.Length == 2 && request.HttpMethod == "GET")
+            {
+                switch (route[1])
+                {
+                    case "version":
+                        var version = JObject.Parse(File.ReadAllText(Path.Combine(_data, "version.json")))[route[0]];
+                        if (version == null)
+                        {
+                            return false;
+                        }
+                        var installer = Package((string)version["file"]);
+                        Send(response, 200, new JObject
+                        {
+                            ["VersionNumber"] = version["version"], ["DownloadUrl"] = installer["downloadUrl"],
+                            ["DownloadSize"] = installer["fileSize"], ["DownloadHash"] = installer["fileHash"]
+                        }.ToString(), "application/json");
+                        return true;
+                    case "catalog":
+                        var catalog = JArray.Parse(File.ReadAllText(Path.Combine(_data, "catalog.json")));
+                        foreach (JObject entry in catalog)
+                        {
+                            entry.Merge(Package((string)entry["file"]));
+                        }
+                        Send(response, 200, catalog.ToString(), "application/json");
+                        return true;
+                    case "oem":
+                        Send(response, 200, File.ReadAllText(Path.Combine(_data, "oem.json")), "application/json");
+                        return true;
+                }
+            }
             if (path.StartsWith("/files/"))
             {
                 string file = Path.Combine(_data, "files", Path.GetFileName(Uri.UnescapeDataString(path)));
@@ -216,6 +252,23 @@ namespace Cloud
             using (var md5 = MD5.Create())
             {
                 return string.Concat(md5.ComputeHash(data).Select(b => b.ToString("x2")));
+            }
+        }
+
+        /// <summary>
+        /// The address, size and SHA-256 of a file the stand-in serves from data/files.
+        /// </summary>
+        private JObject Package(string file)
+        {
+            var bytes = File.ReadAllBytes(Path.Combine(_data, "files", file));
+            using (var sha = SHA256.Create())
+            {
+                return new JObject
+                {
+                    ["downloadUrl"] = $"{Self}/files/{Uri.EscapeDataString(file)}",
+                    ["fileSize"] = bytes.LongLength,
+                    ["fileHash"] = string.Concat(sha.ComputeHash(bytes).Select(b => b.ToString("x2")))
+                };
             }
         }
 
