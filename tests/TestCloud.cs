@@ -22,6 +22,7 @@ namespace Tests
         public string Self => $"http://127.0.0.1:{Port}";
         public string PolicyUrl => Self + "/telemetry-policy/{0}/policy.json";
         private readonly CloudServer _server;
+        public CloudServer Server => _server;
 
         public TestCloud(int port = 0)
         {

@@ -1,6 +1,6 @@
 // STAND-IN: the vendor's servers (telemetry policy, collector and attachment upload; the driver backend),
 // which can't be had here. A small HttpListener console serving a data folder; it keeps what it receives
-// under <data>/received. Start: mono Cloud.exe <port> <data folder>
+// under <data>/received. Start: mono Cloud.exe <port> <data folder> [bytes a second for package files]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +21,10 @@ namespace Cloud
         private readonly string _data;
         private readonly string _received;
         public string Self { get; }
+        /// <summary>
+        /// Serves package files at this many bytes a second when above 0, as a slow network would.
+        /// </summary>
+        public int ThrottleBytesPerSecond { get; set; }
 
         public CloudServer(int port, string dataFolder)
         {
@@ -32,7 +36,7 @@ namespace Cloud
 
         public static void Main(string[] args)
         {
-            var cloud = new CloudServer(int.Parse(args[0]), args[1]);
+            var cloud = new CloudServer(int.Parse(args[0]), args[1]) { ThrottleBytesPerSecond = args.Length > 2 ? int.Parse(args[2]) : 0 };
             cloud.Start();
             Console.WriteLine($"Cloud stand-in on {cloud.Self}, data in {cloud._data}");
             Thread.Sleep(Timeout.Infinite);
@@ -209,7 +213,15 @@ namespace Cloud
                 response.StatusCode = 200;
                 response.ContentType = "application/octet-stream";
                 response.ContentLength64 = bytes.Length;
-                response.OutputStream.Write(bytes, 0, bytes.Length);
+                for (int offset = 0; offset < bytes.Length; offset += 1024)
+                {
+                    response.OutputStream.Write(bytes, offset, Math.Min(1024, bytes.Length - offset));
+                    response.OutputStream.Flush();
+                    if (ThrottleBytesPerSecond > 0)
+                    {
+                        Thread.Sleep(1024 * 1000 / ThrottleBytesPerSecond);
+                    }
+                }
                 response.Close();
                 return true;
             }

@@ -51,6 +51,7 @@ namespace DSAServiceCore.Controllers.Flow
                     throw new ExceptionWithTelemetry(new TelemetryScanFailureKind(result.IsIntelSystem ? TelemetryScanFailureKindEnum.GetDriversIntelSystem : TelemetryScanFailureKindEnum.GetDrivers), ex);
                 }
                 result.UpdatesAvailable = result.AvailableSoftware.Count(s => s.IsUpdate && s.UpdateAllowed);
+                DsaApp.AutoCheckScan.RecordScan(result.UpdatesAvailable, isUserInitiatedScan);
 
                 DsaSharedCore.Telemetry.RecordEvent(_telemetrySessionId, TelemetryEvent.ScanResult, new Dictionary<TelemetryEventDetail, BaseDetailValue>
                 {
