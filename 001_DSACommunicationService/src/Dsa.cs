@@ -6,7 +6,6 @@ using DSASharedCore;
 using DSARestService;
 
 using DSAServiceCore;
-using DSAServiceCore.SupportingClasses;
 using DSAServiceCore.WcfModels;
 
 using DSASharedCore.Models;

@@ -5,7 +5,6 @@ using DSASharedCore.Controllers;
 using DSASharedCore.Controllers.Computer;
 using DSASharedCore.Interfaces;
 using DSASharedCore.Models;
-using DSASharedCore.Models.Wcf;
 using System;
 using System.Collections.Generic;
 using System.Linq;
