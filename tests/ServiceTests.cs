@@ -25,14 +25,26 @@ namespace Tests
         public string Downloads { get; } = TestCloud.NewFolder();
         private readonly DSAService.Service _service = new DSAService.Service();
 
+        /// <summary>
+        /// What the stand-ins of stubs/bin and stubs/Installer record, and the user's home (with its Downloads folder).
+        /// </summary>
+        public string Records { get; } = TestCloud.NewFolder();
+
         public RunningService()
         {
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(TestCloud.Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("DSA_INSTALLER_RECORD", Path.Combine(Records, "installer.log"));
+            Environment.SetEnvironmentVariable("DSA_BROWSER_RECORD", Path.Combine(Records, "browser.log"));
+            Environment.SetEnvironmentVariable("HOME", Records);
+            DSAServiceCore.DsaApp.ServiceHelper.HelperPath = HelperPath;
             TestRegistry.Set(Common.IDSA_SETTINGS_KEY, "AutoCheckScanFrequency", "Never");
             TestRegistry.Set(Common.IDSA_SETTINGS_KEY, "DownloadDirectory", Downloads);
             ((Task)Call("OnStartTask")).GetAwaiter().GetResult();
         }
 
         public string SessionDownloads => Path.Combine(Downloads, "Intel Driver and Support Assistant");
+
+        public static string HelperPath => Path.Combine(TestCloud.Root, "build", "DSAServiceHelper.exe");
 
         public static (int, string) Rest(string method, string path, string body = null, string origin = "https://www.intel.com")
         {
@@ -69,7 +81,13 @@ namespace Tests
         }
     }
 
-    public class ServiceTests : IClassFixture<RunningService>
+    [CollectionDefinition("Service")]
+    public class ServiceCollection : ICollectionFixture<RunningService>
+    {
+    }
+
+    [Collection("Service")]
+    public class ServiceTests
     {
         private readonly RunningService _service;
 

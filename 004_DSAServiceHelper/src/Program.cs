@@ -64,7 +64,7 @@ namespace DSAServiceHelper
                     catch (Exception ex)
                     {
                         DsaSharedCore.Logging.TraceError(
-                            $"ResolveDownloadDirectory: : Failed for {args[1]}: {ex}", typeof(Program));
+                            $"ResolveDownloadDirectory: : Failed for {string.Join(" ", args.Skip(1))}: {ex}", typeof(Program));
                     }
 
                     break;
@@ -110,7 +110,7 @@ namespace DSAServiceHelper
                     catch (Exception ex)
                     {
                         DsaSharedCore.Logging.TraceError(
-                            $"Install: Failed for {args[1]}, {args[2]} ({Process.GetCurrentProcess().Id}): {ex}", typeof(Program));
+                            $"Install: Failed for {string.Join(", ", args.Skip(1))} ({Process.GetCurrentProcess().Id}): {ex}", typeof(Program));
                     }
 
                     break;
