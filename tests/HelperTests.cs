@@ -71,12 +71,13 @@ namespace Tests
             WaitFor("download/progress", session, "Downloads", new[] { 101, 102, 103 });
             File.AppendAllText(Path.Combine(_service.SessionDownloads, "bt_driver.exe"), "changed after download");
 
+            var before = InstallerRecord.Length;
             Assert.Equal(200, RunningService.Rest("POST", "v1/install", $"{{\"sessionId\":{session},\"ids\":[101,102,103]}}").Item1);
             var installs = WaitFor("install/progress", session, "Installs", new[] { 101, 102, 103 });
             Assert.Equal(2, Status(installs, 101));
             Assert.Equal(2, Status(installs, 102));
             Assert.Equal(4, Status(installs, 103));
-            var record = InstallerRecord.Select(l => l.Split('\t')).ToList();
+            var record = InstallerRecord.Skip(before).Select(l => l.Split('\t')).ToList();
             Assert.Equal(2, record.Count);
             Assert.Equal(new[] { _service.SessionDownloads, "-s -overwrite" }, record[0].Skip(1));
             Assert.Equal(new[] { Path.Combine(_service.SessionDownloads, "wifi_driver"), "-q" }, record[1].Skip(1));
@@ -86,7 +87,7 @@ namespace Tests
             Assert.Equal(200, RunningService.Rest("POST", "v1/install/cancel", $"{{\"sessionId\":{session},\"id\":-1}}").Item1);
             installs = WaitFor("install/progress", session, "Installs", new[] { 101, 102 });
             Assert.Equal(5, Status(installs, 102));
-            Assert.Equal(3, InstallerRecord.Length);
+            Assert.Equal(before + 3, InstallerRecord.Length);
         }
 
         [Fact]
