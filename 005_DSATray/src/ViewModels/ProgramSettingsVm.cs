@@ -48,10 +48,10 @@ namespace DSATray.ViewModels
             var readController = new SettingsReadController();
             LogDirectory = readController.GetLogDirectory();
             DownloadDirectory = readController.GetDownloadDirectory();
-            Language = readController.GetLanguageSetting();
+            Language = (LanguageSetting)readController.GetLanguageSetting();
             ConcurrentDownloads = readController.GetConcurrentDownloads();
             ScanFrequency = (int)readController.GetAutoCheckScanFrequency();
-            SourceEnvironment = readController.GetSourceEnvironment();
+            SourceEnvironment = (DSACommunicationServiceProxy.SourceEnvironment)readController.GetSourceEnvironment();
             OverrideIntelDetection = readController.GetOverrideIntelDetection();
 
             // The value produced by DownloadController replaces the stored download directory.
@@ -273,8 +273,8 @@ namespace DSATray.ViewModels
                 // With "unset", the culture is resolved against the system culture captured by
                 // App. Otherwise the current UI culture is passed to the same lookup.
                 string localizationSetting = Language == LanguageSetting.unset
-                    ? DsaSharedCore.Localization.GetCultureFromLanguageSetting(Language, ((App) Application.Current).SystemCulture)
-                    : DsaSharedCore.Localization.GetCultureFromLanguageSetting(Language, System.Globalization.CultureInfo.CurrentUICulture.Name);
+                    ? DsaSharedCore.Localization.GetCultureFromLanguageSetting((DSASharedCore.Models.LanguageSetting)Language, ((App) Application.Current).SystemCulture)
+                    : DsaSharedCore.Localization.GetCultureFromLanguageSetting((DSASharedCore.Models.LanguageSetting)Language, System.Globalization.CultureInfo.CurrentUICulture.Name);
 
                 // The UI is relocalized only when the resolved culture differs, which avoids
                 // rebuilding the tray menu on every save.
@@ -312,10 +312,10 @@ namespace DSATray.ViewModels
                 var readController = new SettingsReadController();
                 LogDirectory = readController.GetLogDirectory();
                 DownloadDirectory = readController.GetDownloadDirectory();
-                Language = readController.GetLanguageSetting();
+                Language = (LanguageSetting)readController.GetLanguageSetting();
                 ConcurrentDownloads = readController.GetConcurrentDownloads();
                 ScanFrequency = (int)readController.GetAutoCheckScanFrequency();
-                SourceEnvironment = readController.GetSourceEnvironment();
+                SourceEnvironment = (DSACommunicationServiceProxy.SourceEnvironment)readController.GetSourceEnvironment();
                 OverrideIntelDetection = readController.GetOverrideIntelDetection();
 
                 DownloadDirectory = DownloadController.GetDownloadDirectory(DownloadDirectory);

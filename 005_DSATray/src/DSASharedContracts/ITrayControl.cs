@@ -1,0 +1,10 @@
+namespace DSASharedContracts
+{
+    /// <summary>
+    /// Control of a running tray.
+    /// </summary>
+    public interface ITrayControl
+    {
+        void Stop();
+    }
+}
