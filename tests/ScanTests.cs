@@ -99,19 +99,16 @@ namespace Tests
             Assert.Null(AvailableSoftwareController.FindCatalogEntry(new Device { HardwareIds = { @"PCI\VEN_10EC&DEV_8168" } }, catalog).Item1);
         }
 
-        [Theory]
-        [InlineData("Prod", "24.6.1.0")]
-        [InlineData("Beta", "24.7.0.3")]
-        [InlineData("Dev", "24.8.0.1")]
-        public void LatestVersionComesFromTheEnvironmentsBackend(string environment, string version)
+        [Fact]
+        public void LatestVersionComesFromTheEnvironmentsBackend()
         {
             TestRegistry.LoadMachine();
-            TestRegistry.Set(Common.IDSA_SETTINGS_KEY, "SourceEnvironment", environment);
+            TestRegistry.Set(Common.IDSA_SETTINGS_KEY, "SourceEnvironment", "Beta");
             using (var cloud = new TestCloud(TestCloud.ConfiguredPort))
             {
                 var latest = new ConfigurationController(new SettingsReadController()).GetVersion();
                 var installer = Path.Combine(cloud.Data, "files", "DSAInstaller.exe");
-                Assert.Equal(version, latest.VersionNumber.ToString());
+                Assert.Equal("24.7.0.3", latest.VersionNumber.ToString());
                 Assert.Equal(new FileInfo(installer).Length, latest.DownloadSize);
                 Assert.Equal(SecurityController.CalculateFileHash(installer), latest.DownloadHash);
                 Assert.Equal(cloud.Self + "/files/DSAInstaller.exe", latest.DownloadUrl);

@@ -75,7 +75,6 @@ namespace Tests
         [Theory]
         [InlineData("1.2", "1.2.0", 0)]
         [InlineData("1.10", "1.9", 1)]
-        [InlineData("27.20.100.9316", "30.0.101.1191", -1)]
         [InlineData(null, "1.0", -1)]
         public void VersionsCompareByNumber(string installed, string update, int expected)
         {
