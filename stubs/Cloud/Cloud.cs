@@ -93,7 +93,15 @@ namespace Cloud
             catch (Exception e)
             {
                 Log($"error: {e}");
-                Send(response, 500, e.Message);
+                try
+                {
+                    Send(response, 500, e.Message);
+                }
+                catch (Exception)
+                {
+                    // The headers are out (a client that left mid-download): the response can only be dropped.
+                    response.Abort();
+                }
             }
         }
 
