@@ -23,12 +23,14 @@ namespace DSASharedCore.Controllers
         /// </summary>
         public RegistryKey GetRegistryKey(RegistryHive hive, string keyPath, bool use64BitView = true, bool writable = false)
         {
-            var view = use64BitView && Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            using (var baseKey = RegistryKey.OpenBaseKey(hive, view))
+            using (var baseKey = OpenBaseKey(hive, use64BitView))
             {
                 return baseKey.OpenSubKey(keyPath, writable);
             }
         }
+
+        public RegistryKey OpenBaseKey(RegistryHive hive, bool use64BitView = true) =>
+            RegistryKey.OpenBaseKey(hive, use64BitView && Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
 
         public string GetStringValue(RegistryKey key, string valueName) => key?.GetValue(valueName)?.ToString();
 
@@ -49,11 +51,11 @@ namespace DSASharedCore.Controllers
 
         /// <summary>
         /// Clears the install state that an install needing a reboot recorded: the list of installed updates and the
-        /// start-on-reboot flag.
+        /// start-on-reboot flag, in the 32-bit view where Detect reads them.
         /// </summary>
         public void DeleteInstallStates(uint telemetrySessionId, TelemetryHandledExceptionKindEnum exceptionKind)
         {
-            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
+            using (var baseKey = OpenBaseKey(RegistryHive.LocalMachine, false))
             {
                 baseKey.DeleteSubKeyTree(Common.IDSA_AVAILABLE_UPDATES_KEY, false);
                 using (var key = baseKey.OpenSubKey(Common.IDSA_REGISTRY_KEY, true))

@@ -134,21 +134,24 @@ namespace DSAServiceCore.Controllers.Flow
 
         /// <summary>
         /// Records the installed packages, record id to file hash, under Common.IDSA_AVAILABLE_UPDATES_KEY
-        /// (RegistryController.DeleteInstallStates clears it).
+        /// (RegistryController.DeleteInstallStates clears it), in the 32-bit view where Detect reads it.
         /// </summary>
         private void RecordInstallState(List<AvailableSoftware> batch, bool startScanIfRebootNeeded)
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(Common.IDSA_AVAILABLE_UPDATES_KEY))
+            using (var baseKey = DsaSharedCore.Registry.OpenBaseKey(RegistryHive.LocalMachine, false))
             {
-                batch.ForEach(software => key.SetValue(software.RecordId.ToString(), software.FileHash ?? string.Empty));
-            }
-            if (!startScanIfRebootNeeded)
-            {
-                return;
-            }
-            using (var key = Registry.LocalMachine.CreateSubKey(Common.IDSA_REGISTRY_KEY))
-            {
-                key.SetValue(Common.IDSA_IMMEDIATE_REBOOT_VALUE, 1, RegistryValueKind.DWord);
+                using (var key = baseKey.CreateSubKey(Common.IDSA_AVAILABLE_UPDATES_KEY))
+                {
+                    batch.ForEach(software => key.SetValue(software.RecordId.ToString(), software.FileHash ?? string.Empty));
+                }
+                if (!startScanIfRebootNeeded)
+                {
+                    return;
+                }
+                using (var key = baseKey.CreateSubKey(Common.IDSA_REGISTRY_KEY))
+                {
+                    key.SetValue(Common.IDSA_IMMEDIATE_REBOOT_VALUE, 1, RegistryValueKind.DWord);
+                }
             }
             using (var key = Registry.LocalMachine.CreateSubKey(RUN_ONCE_KEY))
             {
