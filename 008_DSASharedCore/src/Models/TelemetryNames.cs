@@ -7,7 +7,6 @@ namespace DSASharedCore.Models
         AppProcessStartup,
         AppProcessStartupDetails,
         AppStart,
-        AppStop,
         Main,
         RestApi,
         Scan,
@@ -41,7 +40,6 @@ namespace DSASharedCore.Models
         DispatcherResponse,
         DispatcherUnsupportedApiVersion,
         DispatcherUnsupportedMethod,
-        DownloadFailed,
         DownloadProductSelection,
         Errors_HandledException,
         FailedToParse,
@@ -143,9 +141,6 @@ namespace DSASharedCore.Models
 
     public enum TelemetryExternalApiNameValueEnum
     {
-        Catalog,
-        OemSupport,
-        Version
     }
 
     public enum TelemetryUserActionValueEnum
@@ -169,8 +164,6 @@ namespace DSASharedCore.Models
 
     public enum TelemetryOemCustomizedValueEnum
     {
-        NotCustomized,
-        Customized
     }
 
     public enum TelemetryResultValueEnum
@@ -199,8 +192,6 @@ namespace DSASharedCore.Models
 
     public enum TelemetryExternalApiFailureKindEnum
     {
-        NoResponse,
-        BadResponse
     }
 
     public enum TelemetryTrayPollErrorKindEnum
@@ -221,7 +212,5 @@ namespace DSASharedCore.Models
 
     public enum TelemetryUnexpectedDataKindEnum
     {
-        MissingValue,
-        BadFormat
     }
 }
