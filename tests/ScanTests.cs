@@ -32,7 +32,7 @@ namespace Tests
                 Assert.Equal(new[] { 101, 102, 103 }, software.Keys.OrderBy(k => k));
                 Assert.True(software[101].IsUpdate);
                 Assert.Equal("30.0.101.1191", software[101].InstalledVersion);
-                Assert.Equal("Iris(R) Xe Graphics", software[101].DeviceName);
+                Assert.Equal("Graphics Controller", software[101].DeviceName);
                 Assert.False(software[102].IsUpdate);
                 Assert.True(software[103].IsUpdate);
                 Assert.Equal(2, result.UpdatesAvailable);
