@@ -59,7 +59,8 @@ namespace DSASharedCore.Controllers.Telemetry
                 {
                     config.PolicyUrl = policyUrl;
                 }
-                var telemetry = await Intel.Telemetry.InitializeAsync(config);
+                // Off the caller's context: the tray blocks its UI thread on this task, which the SDK's awaits would need.
+                var telemetry = await Task.Run(() => Intel.Telemetry.InitializeAsync(config)).ConfigureAwait(false);
                 if (telemetry != null)
                 {
                     TraceMethodEnd("SDK telemetry");
