@@ -50,12 +50,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
     {
         public ToastButton(string content, string arguments)
         {
-            Content = content;
-            Arguments = arguments;
         }
-
-        public string Content { get; }
-        public string Arguments { get; }
     }
 
     public class NotificationUserInput
@@ -94,10 +89,7 @@ namespace Windows.UI.Notifications
     {
         public ToastNotification(Windows.Data.Xml.Dom.XmlDocument content)
         {
-            Content = content;
         }
-
-        public Windows.Data.Xml.Dom.XmlDocument Content { get; }
     }
 
     public class ToastNotifier
