@@ -1,5 +1,5 @@
-// STAND-IN (compile only): the tray icon control of the Hardcodet.Wpf.TaskbarNotification package, which no registry
-// here serves. It only lets the tray compile here and never runs; on Windows the tray needs the real package.
+// STAND-IN (compile only): the tray icon control of the Hardcodet.NotifyIcon.Wpf package (assembly Hardcodet.Wpf.TaskbarNotification), which no registry
+// here serves. It only lets the tray compile here and never runs; on Windows the tray takes the real package.
 using System;
 using System.Windows;
 

@@ -1,5 +1,5 @@
 // STAND-IN (compile only): the localization engine of the WPFLocalizeExtension package, which no registry here
-// serves. It only lets the tray compile here and never runs; on Windows the tray needs the real package.
+// serves. It only lets the tray compile here and never runs; on Windows the tray takes the real package.
 using System.Globalization;
 
 namespace WPFLocalizeExtension.Engine
