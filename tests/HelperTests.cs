@@ -88,6 +88,13 @@ namespace Tests
             installs = WaitFor("install/progress", session, "Installs", new[] { 101, 102 });
             Assert.Equal(5, Status(installs, 102));
             Assert.Equal(before + 3, InstallerRecord.Length);
+
+            // A record with no hash is not run unchecked.
+            DSARestService.SessionsContainer.GetInstance().Sessions[ulong.Parse(session)].SessionData.DetectionResult.AvailableSoftware.Find(s => s.RecordId == 101).FileHash = null;
+            Assert.Equal(200, RunningService.Rest("POST", "v1/install", $"{{\"sessionId\":{session},\"ids\":[101]}}").Item1);
+            Assert.Equal(4, Status(WaitFor("install/progress", session, "Installs", new[] { 101 }), 101));
+            Assert.Contains("Wrong file hash for 101", HelperLog);
+            Assert.Equal(before + 3, InstallerRecord.Length);
         }
 
         [Fact]

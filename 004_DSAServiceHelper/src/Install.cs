@@ -28,7 +28,7 @@ namespace DSAServiceHelper
                 if (fileInfo.Length == installDetail.FileSize)
                 {
                     var fileHash = SecurityController.CalculateFileHash(filePath);
-                    if (installDetail.FileHash == null || string.Equals(fileHash, installDetail.FileHash))
+                    if (string.Equals(fileHash, installDetail.FileHash))
                     {
                         result = InstallFile(installDetail, fileInfo.Extension, sessionId, downloadCenterRecordId);
                     }
