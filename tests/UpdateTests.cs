@@ -39,6 +39,7 @@ namespace Tests
             var runs = InstallerRuns.Length;
             Assert.Equal((200, "{}"), RunningService.Rest("PUT", "v1/selfupdate/update", ""));
             Assert.Equal(File.ReadAllBytes(Path.Combine(_service.Cloud.Data, "files", "DSAInstaller.exe")), File.ReadAllBytes(_installer));
+            Assert.NotEqual(Path.GetTempPath().TrimEnd('/'), Path.GetDirectoryName(_installer));
             FlowTests.WaitUntil(() => InstallerRuns.Length == runs + 1);
             Assert.Equal((200, "{}"), RunningService.Rest("POST", "v1/selfupdate/update", ""));
             FlowTests.WaitUntil(() => InstallerRuns.Length == runs + 2);

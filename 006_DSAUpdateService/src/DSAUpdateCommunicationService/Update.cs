@@ -130,9 +130,10 @@ namespace DSAUpdateCommunicationService
 
         public string GetDownloadedInstallerFilename()
         {
-            // The path is fixed, so concurrent updates would share one file. Under LocalSystem,
-            // GetTempPath is the system account's temp directory.
-            return Path.Combine(Path.GetTempPath(), "IDSAUpdate.exe");
+            // The path is fixed, so concurrent updates would share one file. It is the service's
+            // own folder, which only administrators may write, so nothing can be planted beside
+            // the installer that runs as the system account.
+            return Path.Combine(Path.GetDirectoryName(new Uri(typeof(Update).Assembly.CodeBase).LocalPath), "IDSAUpdate.exe");
         }
 
         private bool CreateDownloadFile(string downloadFilename)

@@ -102,7 +102,7 @@ namespace DSAUpdateService
         {
             LoggingBaseClass.TraceMethodStart(GetType());
             // This blocks until telemetry is flushed. If telemetry creation failed during startup,
-            // Telemetry may be unset here.
+            // Telemetry is still the NoTelemetry it starts as.
             bool result = DsaSharedCore.Telemetry.Close().Result;
             if (_updateCommunicationHost != null)
             {
