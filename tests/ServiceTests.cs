@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
@@ -112,6 +113,17 @@ namespace Tests
             Assert.Equal(200, Rest("OPTIONS", "v1/ping").Item1);
             Assert.Equal(403, Rest("GET", "v1/ping?id=1", origin: null).Item1);
             Assert.Equal(403, Rest("GET", "v1/ping?id=1", origin: "https://www.example.com").Item1);
+
+            // Each answer is complete: an HTTP/1.0 client reads it to the closed connection.
+            foreach (var path in new[] { "test.png", "v1/ping?id=1" })
+            {
+                using (var tcp = new TcpClient("127.0.0.1", 28385) { ReceiveTimeout = 5000 })
+                {
+                    var request = Encoding.ASCII.GetBytes($"GET /intel/{path} HTTP/1.0\r\nOrigin: https://www.intel.com\r\nUser-Agent: Tests\r\n\r\n");
+                    tcp.GetStream().Write(request, 0, request.Length);
+                    Assert.StartsWith("HTTP/1.1 200", new StreamReader(tcp.GetStream()).ReadToEnd());
+                }
+            }
         }
 
         [Fact]

@@ -218,7 +218,7 @@ namespace DSARestService
         {
             try
             {
-                var key = RegistryController.GetInstance().GetRegistryKey(Microsoft.Win32.RegistryHive.LocalMachine, "Software\\Intel\\Driver and Support Assistant\\Available Updates", false, false);
+                using var key = RegistryController.GetInstance().GetRegistryKey(Microsoft.Win32.RegistryHive.LocalMachine, "Software\\Intel\\Driver and Support Assistant\\Available Updates", false, false);
                 // A missing key and an empty key both mean there is no previous scan.
                 if (key == null || key.ValueCount <= 0)
                 {

@@ -56,7 +56,7 @@ namespace DSARestService
             {
                 DsaSharedCore.Telemetry.RecordSingleEvent(TelemetrySession.RestApi, TelemetrySessionDetail.RestApiName,
                     new TelemetryRestApiNameValue(TelemetryRestApiNameValueEnum.Dispatcher), TelemetryEvent.DispatcherUnsupportedApiVersion);
-                return new ApiResponse(404, $"Dispatcher.Dispatch: API version ${method.Version} not supported");
+                return new ApiResponse(404, $"Dispatcher.Dispatch: API version {method.Version} not supported");
             }
             return response;
         }

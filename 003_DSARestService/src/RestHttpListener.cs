@@ -214,17 +214,18 @@ namespace DSARestService
         //This is the Http request callback
         private void RestRequestCallback(IAsyncResult result)
         {
+            HttpListenerContext context = null;
+            var requestId = 0;
             try
             {
                 // Once the listener is closed this throws, and the catch below logs it, which ends
                 // the receive chain.
-                var context = _httpListener.EndGetContext(result);
+                context = _httpListener.EndGetContext(result);
 
                 //Immediately queue up another listen
                 _httpListener.BeginGetContext(RestRequestCallback, _httpListener);
 
                 //Generate a unique ID for this request to make it easier to match requests with responses when looking at Logger_Service logs.
-                var requestId = 0;
                 lock (_lock)
                 {
                     requestId = _nextRequestId++;
@@ -237,6 +238,19 @@ namespace DSARestService
             catch (Exception e)
             {
                 DsaSharedCore.Logging.TraceError(e, GetType());
+                // A request that failed on the way still gets an answer; one whose response is
+                // already out can only be dropped.
+                if (context != null)
+                {
+                    try
+                    {
+                        SendErrorResponse(context.Response, 500, requestId);
+                    }
+                    catch
+                    {
+                        context.Response.Abort();
+                    }
+                }
             }
         }
 
@@ -262,6 +276,7 @@ namespace DSARestService
                 var buffer = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0x00, 0x00, 0x00, 0x0D, 0x49, 0x48, 0x44, 0x52, 0x00, 0x00, 0x00, 0x01, 0x00, 0x00, 0x00, 0x01, 0x08, 0x06, 0x00, 0x00, 0x00, 0x1F, 0x15, 0xC4, 0x89, 0x00, 0x00, 0x00, 0x0A, 0x49, 0x44, 0x41, 0x54, 0x78, 0x9C, 0x63, 0x00, 0x01, 0x00, 0x00, 0x05, 0x00, 0x01, 0x0D, 0x0A, 0x2D, 0xB4, 0x00, 0x00, 0x00, 0x00, 0x49, 0x45, 0x4E, 0x44, 0xAE, 0x42, 0x60, 0x82 };
                 context.Response.ContentLength64 = buffer.Length;
                 context.Response.OutputStream.Write(buffer, 0, buffer.Length);
+                context.Response.Close();
                 DsaSharedCore.Logging.TraceInformation(String.Format("{0} Sent 200 {1} [test.png] response", requestId, GetMessageFromStatusCode(200)), GetType());
 
                 DsaSharedCore.Telemetry.RecordSingleEvent(TelemetrySession.Main, TelemetrySessionDetail.Main, new TelemetryRestApiNameValue(TelemetryRestApiNameValueEnum.TestImage), TelemetryEvent.GenericRestApiCallSuccess);
@@ -416,6 +431,7 @@ namespace DSARestService
             // than chunked.
             httpResponse.ContentLength64 = buffer.Length;
             httpResponse.OutputStream.Write(buffer, 0, buffer.Length);
+            httpResponse.Close();
             DsaSharedCore.Logging.TraceInformation(String.Format("{0} Sent {1} ({2}) {3} response", requestId, statusCode, GetMessageFromStatusCode(statusCode), body), GetType());
         }
 
@@ -498,8 +514,8 @@ namespace DSARestService
 
         private bool IsIe(string userAgent)
         {
-            // Only IE sends a Trident/x.y token, for example "Trident/7.0".
-            return Regex.IsMatch(userAgent, @"Trident/\d+\.\d+");
+            // Only IE sends a Trident/x.y token, for example "Trident/7.0". No User-Agent is not IE.
+            return userAgent != null && Regex.IsMatch(userAgent, @"Trident/\d+\.\d+");
         }
 
         /// <summary>
@@ -535,8 +551,8 @@ namespace DSARestService
         private string GetBase64(string source)
         {
             // Production logs hold Base64 of the UTF-8 bytes, for example "abc" is logged as
-            // "YWJj". Other builds log the text unchanged. Null input throws.
-            return Common.IsProdBuild() ? Convert.ToBase64String(Encoding.UTF8.GetBytes(source)) : source;
+            // "YWJj". Other builds log the text unchanged. Null input is logged as empty.
+            return Common.IsProdBuild() ? Convert.ToBase64String(Encoding.UTF8.GetBytes(source ?? "")) : source;
         }
 
     }
