@@ -60,6 +60,7 @@ namespace DSATray
         private int _scanCheckInterval;
         private string _cultureSetting;
         private bool _pollingFailedEndpointMissing;
+        private long _lastNotifiedTicks;
         private bool _logInitialized;
         private ServiceHost _trayCommunicationHost;
 
@@ -410,6 +411,7 @@ namespace DSATray
             {
                 lastNotifiedTicks = DateTime.MinValue.Ticks;
             }
+            lastNotifiedTicks = Math.Max(lastNotifiedTicks, _lastNotifiedTicks);
 
             // Notify only for background scans that are newer than the last notification and that
             // found at least one update. Scans the user started do not cause a toast.
@@ -421,10 +423,10 @@ namespace DSATray
 
                 NotifyUser(lastCheckDetails.AvailableUpdates);
 
-                // Stored as UTC now, not as the scan's ticks. The value is written to the
-                // in-memory AppSettings collection only, so after a restart the check starts again
-                // from MinValue.
-                ConfigurationManager.AppSettings[LAST_NOTIFIED_TICKS_SETTING] = DateTime.UtcNow.Ticks.ToString();
+                // Stored as UTC now, not as the scan's ticks. The value is kept in memory only (the
+                // AppSettings collection is read-only), so after a restart the check starts again
+                // from the setting.
+                _lastNotifiedTicks = DateTime.UtcNow.Ticks;
             }
 
             Task.Run(async () =>

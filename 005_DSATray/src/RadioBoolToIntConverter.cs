@@ -31,8 +31,8 @@ namespace DSATray
                 return Binding.DoNothing;
             }
 
-            // This returns the parameter object, often a string, not an int.
-            return parameter;
+            // The parameter is parsed as in Convert, so the int source gets an int.
+            return int.Parse(parameter.ToString());
         }
     }
 }

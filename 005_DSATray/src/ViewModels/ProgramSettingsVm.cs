@@ -320,6 +320,9 @@ namespace DSATray.ViewModels
 
                 DownloadDirectory = DownloadController.GetDownloadDirectory(DownloadDirectory);
 
+                DisplayedDownloadDirectory = SetDisplayedDirectory(DownloadDirectory);
+                DisplayedLogDirectory = SetDisplayedDirectory(LogDirectory);
+
                 // Reset last for the same reason as in the constructor.
                 SettingsHaveChanged = false;
             }
