@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Intel;
 using Xunit;
 
@@ -182,15 +185,113 @@ namespace Tests
         }
 
         [Fact]
+        public void AFailedFlushOffersEachAttachmentOnceAgain()
+        {
+            using (var cloud = new TestCloud())
+            {
+                // The collector refuses the events, so each flush fails and keeps everything for the next one.
+                var policy = Path.Combine(cloud.Data, "policy.json");
+                File.WriteAllText(policy, File.ReadAllText(policy).Replace("\"/v1/data\"", "\"/v1/refused\""));
+                using var telemetry = Init(Config(cloud.PolicyUrl));
+                string defaultGuid = null, sessionGuid = null;
+                telemetry.Attach(ref defaultGuid, "DefaultBuffer", new byte[] { 1 });
+                var session = telemetry.CreateSession("Named");
+                session.Attach(ref sessionGuid, "SessionBuffer", new byte[] { 2 });
+                session.EndSession();
+                Assert.False(telemetry.FlushAsync(false).GetAwaiter().GetResult());
+                Assert.False(telemetry.FlushAsync(false).GetAwaiter().GetResult());
+                var requests = File.ReadAllLines(Path.Combine(cloud.Data, "received", "requests.log"));
+                Assert.Equal(2, requests.Count(l => l.Contains("PUT /upload/" + defaultGuid)));
+                Assert.Equal(2, requests.Count(l => l.Contains("PUT /upload/" + sessionGuid)));
+            }
+        }
+
+        /// <summary>
+        /// A storage whose first PUT goes wrong in the given way: the chunk is sent again, and only a PUT it took counts.
+        /// </summary>
+        [Theory]
+        [InlineData("refused")]
+        [InlineData("wrong etag")]
+        [InlineData("no etag")]
+        public void AChunkThatWasNotTakenIsSentAgain(string firstPut)
+        {
+            var port = TestCloud.FreePort();
+            var self = $"http://127.0.0.1:{port}";
+            var puts = 0;
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(self + "/");
+                listener.Start();
+                new Thread(() =>
+                {
+                    while (listener.IsListening)
+                    {
+                        HttpListenerContext context;
+                        try { context = listener.GetContext(); } catch (Exception) { return; }
+                        var body = new MemoryStream();
+                        context.Request.InputStream.CopyTo(body);
+                        var path = context.Request.Url.AbsolutePath;
+                        string answer = "{\"error\":false}";
+                        if (path.EndsWith("policy.json"))
+                        {
+                            answer = File.ReadAllText(Path.Combine(TestCloud.Root, "stubs", "Cloud", "data", "policy.json")).Replace("{self}", self);
+                        }
+                        else if (path == "/direct/s")
+                        {
+                            answer = $"{{\"error\":false,\"bucket\":\"b\",\"path\":\"p\",\"expires\":1,\"url\":\"{self}/upload/p\"}}";
+                        }
+                        else if (path == "/upload/p" && Interlocked.Increment(ref puts) == 1)
+                        {
+                            context.Response.StatusCode = firstPut == "refused" ? 500 : 200;
+                            if (firstPut == "wrong etag")
+                            {
+                                context.Response.AddHeader("ETag", "\"0\"");
+                            }
+                        }
+                        else if (path == "/upload/p")
+                        {
+                            context.Response.AddHeader("ETag", "\"" + string.Concat(MD5.Create().ComputeHash(body.ToArray()).Select(b => b.ToString("x2"))) + "\"");
+                        }
+                        var bytes = Encoding.UTF8.GetBytes(answer);
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                        context.Response.Close();
+                    }
+                }) { IsBackground = true }.Start();
+
+                using (var telemetry = Init(Config(self + "/telemetry-policy/{0}/policy.json")))
+                {
+                    string guid = null;
+                    telemetry.Attach(ref guid, "Buffer", new byte[] { 1, 2, 3 });
+                    Assert.True(telemetry.FlushAsync(false).GetAwaiter().GetResult());
+                    Assert.Equal(2, puts);
+                }
+            }
+        }
+
+        [Fact]
         public void DisposeFlushesAllSessions()
         {
             using (var cloud = new TestCloud())
             {
                 var telemetry = Init(Config(cloud.PolicyUrl));
                 telemetry.CreateSession("StillOpen").RecordEvent("OpenSessionEvent");
-                telemetry.Dispose();
+                // Disposed on a thread whose context runs nothing posted to it, as a busy UI thread.
+                var thread = new Thread(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+                    telemetry.Dispose();
+                });
+                thread.Start();
+                Assert.True(thread.Join(TimeSpan.FromSeconds(30)));
                 Assert.False(telemetry.IsInitialized);
                 Assert.Contains("\"OpenSessionEvent\"", cloud.ReceivedTelemetry());
+            }
+        }
+
+        private class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
             }
         }
     }

@@ -210,18 +210,21 @@ namespace Intel
                 //
                 // Get the stream from the request
                 //
+                Stream stream = policyStream;
                 if (forceUpdate || policyStream == null)
                 {
                     // A download happens only when forced or when no stream is held yet. A stream
                     // passed to the constructor is parsed as is, but on forceUpdate it is dropped
-                    // and replaced by a fresh download.
-                    policyStream = await client.GetStreamAsync(string.Format(telemetryConfig.PolicyUrl, telemetryConfig.TelemetryId));
+                    // and replaced by a fresh download, which is parsed once and not kept: a
+                    // network stream can't be read again.
+                    policyStream = null;
+                    stream = await client.GetStreamAsync(string.Format(telemetryConfig.PolicyUrl, telemetryConfig.TelemetryId));
                 }
 
                 //
                 // Load it from the stream
                 //
-                newPolicy = loadPolicyFromStream(policyStream);
+                newPolicy = loadPolicyFromStream(stream);
             }
             catch (HttpRequestException e)
             {
@@ -390,6 +393,7 @@ namespace Intel
         #region Private methods
         private async Task<HttpClient> testNetworkConnectionAsync(string proxy = null)
         {
+            HttpClient client = null;
             try
             {
                 HttpClientHandler handler = new HttpClientHandler();
@@ -398,7 +402,7 @@ namespace Intel
                     handler.Proxy = new WebProxy(proxy);
                 }
 
-                HttpClient client = new HttpClient(handler);
+                client = new HttpClient(handler);
 
                 //
                 // Test policy...
@@ -408,6 +412,7 @@ namespace Intel
             catch (Exception e)
             {
                 Trace.TraceError("Caught Exception: " + e);
+                client?.Dispose();
                 return null;
             }
         }
@@ -442,8 +447,8 @@ namespace Intel
                 if (policyStream != null && policyStream.CanSeek)
                 {
                     // Rewinding lets the same stream be parsed again. The connection test reads
-                    // its own stream, but the cached policyStream is parsed again on each forced
-                    // load; without the rewind the next read would start at end of stream. Streams
+                    // its own stream, but the cached policyStream is parsed again on each load
+                    // that is not forced; without the rewind the next read would start at end of stream. Streams
                     // that cannot seek are left as they are, so a later parse of them fails.
                     policyStream.Position = 0;
                 }

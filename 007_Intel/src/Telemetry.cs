@@ -131,9 +131,9 @@ namespace Intel
             // session contributes attachments only after it has been ended.
             if (defaultSession.SessionAttachments != null)
             {
-                // The list is shared by reference rather than copied, so the additions from other
-                // sessions below also land in the default session's own attachment list.
-                attachments.AttachmentsList = defaultSession.SessionAttachments;
+                // The list is copied, so the additions from other sessions below stay out of the
+                // default session's own attachment list.
+                attachments.AttachmentsList = new List<KeyValuePair<AttachmentMetadata, string>>(defaultSession.SessionAttachments);
             }
             lock (sessionsLock)
             {
@@ -179,7 +179,7 @@ namespace Intel
                 // later successful upload of the stored entry can delete them.
                 if (defaultSession.SessionTempfiles != null)
                 {
-                    attachments.TempsList = defaultSession.SessionTempfiles;
+                    attachments.TempsList = new List<string>(defaultSession.SessionTempfiles);
                 }
                 lock (sessionsLock)
                 {
@@ -454,8 +454,10 @@ namespace Intel
             {
                 return;
             }
-            // !!disposing is not used!! Managed and unmanaged resources are basically destroyed the same way - after all the telemetry must be flushed
-            DeinitializeAsync().GetAwaiter().GetResult();
+            // Managed and unmanaged resources are basically destroyed the same way - after all the telemetry must be flushed.
+            // Disposed by the caller, the flush runs off the caller's context, which a UI thread blocked here could not give
+            // back to it; the finalizer has no context and flushes on its own thread.
+            (disposing ? Task.Run(() => DeinitializeAsync()) : DeinitializeAsync()).GetAwaiter().GetResult();
             disposed = true;
         }
 

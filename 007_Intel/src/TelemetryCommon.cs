@@ -571,6 +571,8 @@ namespace Intel
 			if (!httpSucceeded)
 			{
 				Trace.TraceError("http PUT failed");
+				// The chunk goes back in the queue: only an uploaded chunk keeps its ETag.
+				chunkInfo.ETag = string.Empty;
 				return null;
 			}
 			Trace.TraceInformation("http PUT succeeded. response: {0}", string.IsNullOrEmpty(responseContent) ? "<none>" : responseContent);
@@ -583,6 +585,7 @@ namespace Intel
 				{
 					Trace.TraceError("eTag mismatch");
 					chunkInfo.ETag = string.Empty;
+					return null;
 				}
 				else
 				{
@@ -782,7 +785,7 @@ namespace Intel
 			do
 			{
 				chunksUploaded = 0;
-				var AllDone = new ManualResetEvent(false);
+				using var AllDone = new ManualResetEvent(false);
 				int chunks = 0;
 				for (int i = 0; i < duParams.Chunks.Count; i++)
 				{
@@ -811,7 +814,17 @@ namespace Intel
 						await workerThreadsLimit.WaitAsync();
 						Trace.TraceInformation("worker thread {0}", myindex + 1);
 						Trace.TraceInformation("uploading chunk {0}/{1} ...", myindex + 1, duParams.Chunks.Count);
-						var rChunkInfo = await UploadChunkAsync(file, duParams.Chunks[myindex], policy.telemetryConfig.InternetProxy, ssekms_keyid);
+						DirectUploadParams.ChunkInfo rChunkInfo = null;
+						try
+						{
+							rChunkInfo = await UploadChunkAsync(file, duParams.Chunks[myindex], policy.telemetryConfig.InternetProxy, ssekms_keyid);
+						}
+						catch (Exception e)
+						{
+							// A chunk that failed this way is not uploaded and is sent again.
+							Trace.TraceError("Caught Exception: " + e);
+							duParams.Chunks[myindex].ETag = string.Empty;
+						}
 						if (rChunkInfo != null)
 						{
 							duParams.Chunks[myindex] = rChunkInfo;

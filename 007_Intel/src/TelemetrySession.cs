@@ -145,6 +145,11 @@ namespace Intel
 
             lock (sessionStateLock)
             {
+                // Another thread may have ended it since the check above; only one adds the end entry.
+                if (sessionActive == false)
+                {
+                    return;
+                }
                 // The session becomes inactive before the end entry is added, which unlocks the
                 // session getters for a flush.
                 sessionActive = false;
@@ -197,16 +202,12 @@ namespace Intel
                 }
             }
 
-            // Events before the session start are rejected; the max timestamp below is raised
-            // before the name checks, so a rejected event can still move it forward.
+            // Events before the session start are rejected; the max timestamp is raised only by
+            // an event that is recorded.
             if (timestamp < sessionStartTimestamp)
             {
                 Trace.TraceError("timestamp for RecordEvent too small");
                 return false;
-            }
-            if (timestamp > storyEntryTimestampMax)
-            {
-                storyEntryTimestampMax = timestamp;
             }
 
             if (string.IsNullOrEmpty(name) == true)
@@ -232,9 +233,23 @@ namespace Intel
                 Trace.TraceError("failed to create StoryEvent");
                 return false;
             }
-            lock (eventsLock)
+            if (timestamp > storyEntryTimestampMax)
             {
-                sessionEvents.Add(storyEvent);
+                storyEntryTimestampMax = timestamp;
+            }
+            // Checked again with the add: an event is either refused or in the session before it
+            // ends, so a flush that ends the session takes it.
+            lock (sessionStateLock)
+            {
+                if (sessionActive == false)
+                {
+                    Trace.TraceError("telemetry session not active");
+                    return false;
+                }
+                lock (eventsLock)
+                {
+                    sessionEvents.Add(storyEvent);
+                }
             }
             return true;
         }
@@ -313,10 +328,6 @@ namespace Intel
             {
                 Trace.TraceError("timestamp for AttachFile too small");
                 return false;
-            }
-            if (timestamp > storyEntryTimestampMax)
-            {
-                storyEntryTimestampMax = timestamp;
             }
 
             if (string.IsNullOrEmpty(name) == true)
@@ -417,8 +428,22 @@ namespace Intel
                 Trace.TraceError("failed to create AttachmentMetadata");
                 return false;
             }
+            if (timestamp > storyEntryTimestampMax)
+            {
+                storyEntryTimestampMax = timestamp;
+            }
             lock (attachmentsLock)
             {
+                // Checked again with the add, as in RecordEvent; a flush reads the list under
+                // attachmentsLock after the session ended.
+                lock (sessionStateLock)
+                {
+                    if (sessionActive == false)
+                    {
+                        Trace.TraceError("telemetry session not active");
+                        return false;
+                    }
+                }
                 // Each entry pairs the metadata with the path of the file to upload, which is the
                 // compressed temp file when compression ran.
                 sessionAttachments.Add(new KeyValuePair<AttachmentMetadata, string>(attachmentMetadata, info.FullName));
