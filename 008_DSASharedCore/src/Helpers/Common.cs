@@ -123,7 +123,7 @@ namespace DSASharedCore.Helpers
             { "en-TV", "xa/en" },
             { "en-VU", "xa/en" },
             { "en-WS", "xa/en" },
-            { "en-VA", "ca/en" },
+            { "en-CA", "ca/en" },
             { "en-AU", "au/en" },
             { "en-NZ", "au/en" },
             { "en-GB", "uk/en" },
@@ -338,7 +338,7 @@ namespace DSASharedCore.Helpers
         private static int? GetDotNetRelease()
         {
             // GetDotNetRelease returns the Release value of the Client Netframework
-            var registryKey = DsaSharedCore.Registry.GetRegistryKey(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Net Framework Setup\NDP\v4\Client");
+            using var registryKey = DsaSharedCore.Registry.GetRegistryKey(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Net Framework Setup\NDP\v4\Client");
             return DsaSharedCore.Registry.GetIntValue(registryKey, "Release");
         }
 
