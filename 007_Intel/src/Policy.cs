@@ -448,8 +448,9 @@ namespace Intel
                 {
                     // Rewinding lets the same stream be parsed again. The connection test reads
                     // its own stream, but the cached policyStream is parsed again on each load
-                    // that is not forced; without the rewind the next read would start at end of stream. Streams
-                    // that cannot seek are left as they are, so a later parse of them fails.
+                    // that is not forced; without the rewind the next read would start at end of
+                    // stream. Streams that cannot seek are left as they are, so a later parse of
+                    // them fails.
                     policyStream.Position = 0;
                 }
             }
