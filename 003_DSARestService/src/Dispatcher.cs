@@ -84,7 +84,7 @@ namespace DSARestService
                     case @"ping":
                         telemetrySessionId = DsaSharedCore.Telemetry.BeginSession(_telemetrySessionStart, TelemetrySession.RestApi, TelemetrySessionDetail.RestApiName,
                             new TelemetryRestApiNameValue(TelemetryRestApiNameValueEnum.Ping));
-                        if (IsSupportedVerb(method, response, @"GET", telemetrySessionId, TelemetryRestApiNameValueEnum.Ping))
+                        if (IsSupportedVerb(method, response, ApiMethod.HTTP_METHOD_GET, telemetrySessionId, TelemetryRestApiNameValueEnum.Ping))
                         {
                             // Ping echoes back twice the given id, for example id=21 returns
                             // {"id":42}. The multiplication is unchecked, so ids above
@@ -121,7 +121,7 @@ namespace DSARestService
                     case @"detect/getproductsanddownloads":
                         telemetrySessionId = DsaSharedCore.Telemetry.BeginSession(_telemetrySessionStart, TelemetrySession.RestApi, TelemetrySessionDetail.RestApiName,
                             new TelemetryRestApiNameValue(TelemetryRestApiNameValueEnum.GetProductsAndDownloads));
-                        if (IsSupportedVerb(method, response, @"GET", telemetrySessionId,
+                        if (IsSupportedVerb(method, response, ApiMethod.HTTP_METHOD_GET, telemetrySessionId,
                             TelemetryRestApiNameValueEnum.GetProductsAndDownloads))
                         {
                             // Both query keys must be present. Their values are not validated here
@@ -256,22 +256,22 @@ namespace DSARestService
                     case @"download":
                         telemetrySessionId = DsaSharedCore.Telemetry.BeginSession(_telemetrySessionStart, TelemetrySession.RestApi, TelemetrySessionDetail.RestApiName,
                             new TelemetryRestApiNameValue(TelemetryRestApiNameValueEnum.Download));
-                        if (IsSupportedVerb(method, response, @"POST", telemetrySessionId, TelemetryRestApiNameValueEnum.Download))
+                        if (IsSupportedVerb(method, response, ApiMethod.HTTP_METHOD_POST, telemetrySessionId, TelemetryRestApiNameValueEnum.Download))
                         {
-                            // "__requestbody" holds the raw request body as a string. It is parsed
+                            // REQUEST_BODY_KEY holds the raw request body as a string. It is parsed
                             // as dynamic JSON, so a malformed body or a wrong field type throws at
                             // run time and becomes a 500 through the general catch.
-                            if (method.Parameters.ContainsKey("__requestbody"))
+                            if (method.Parameters.ContainsKey(ApiMethod.REQUEST_BODY_KEY))
                             {
-                                var body = JsonConvert.DeserializeObject<dynamic>(method.Parameters["__requestbody"]);
-                                var d = new Download();
+                                var body = JsonConvert.DeserializeObject<dynamic>(method.Parameters[ApiMethod.REQUEST_BODY_KEY]);
+                                var download = new Download();
                                 // The body must carry "ids" as a JSON array of integers, and
                                 // "sessionId" as a number that converts to ulong.
                                 List<int> ids = body.ids.ToObject<List<int>>();
                                 // The result is not put in the response; the client always gets an
                                 // empty object. The result appears only as the download kind in
                                 // telemetry.
-                                var result = d.Start((ulong)body.sessionId, ids);
+                                var result = download.Start((ulong)body.sessionId, ids);
                                 response.Populate(200, null, new object());
                                 // One selection event is recorded per requested id, duplicates
                                 // included, followed by a single summary event that carries the
@@ -312,14 +312,14 @@ namespace DSARestService
                     case @"download/progress":
                         // Progress endpoints open a telemetry session only on failure paths, so a
                         // successful poll records nothing and ends session 0.
-                        if (IsSupportedVerb(method, response, @"GET"))
+                        if (IsSupportedVerb(method, response, ApiMethod.HTTP_METHOD_GET))
                         {
                             if (method.Parameters.ContainsKey("sessionid"))
                             {
                                 if (ulong.TryParse(method.Parameters["sessionid"], out var sessionId))
                                 {
-                                    var d = new Download();
-                                    response.Populate(200, null, d.GetProgress(sessionId));
+                                    var download = new Download();
+                                    response.Populate(200, null, download.GetProgress(sessionId));
                                 }
                                 else
                                 {
@@ -353,15 +353,15 @@ namespace DSARestService
                     case @"download/cancel":
                         telemetrySessionId = DsaSharedCore.Telemetry.BeginSession(_telemetrySessionStart, TelemetrySession.RestApi, TelemetrySessionDetail.RestApiName,
                             new TelemetryRestApiNameValue(TelemetryRestApiNameValueEnum.DownloadCancel));
-                        if (IsSupportedVerb(method, response, @"POST", telemetrySessionId, TelemetryRestApiNameValueEnum.DownloadCancel))
+                        if (IsSupportedVerb(method, response, ApiMethod.HTTP_METHOD_POST, telemetrySessionId, TelemetryRestApiNameValueEnum.DownloadCancel))
                         {
-                            if (method.Parameters.ContainsKey("__requestbody"))
+                            if (method.Parameters.ContainsKey(ApiMethod.REQUEST_BODY_KEY))
                             {
-                                var body = JsonConvert.DeserializeObject<dynamic>(method.Parameters["__requestbody"]);
-                                var d = new Download();
+                                var body = JsonConvert.DeserializeObject<dynamic>(method.Parameters[ApiMethod.REQUEST_BODY_KEY]);
+                                var download = new Download();
                                 // The body needs "sessionId" and a single integer "id". Whatever
                                 // Cancel returns is sent back as the response data.
-                                response.Populate(200, null, d.Cancel((ulong)body.sessionId, (int)body.id));
+                                response.Populate(200, null, download.Cancel((ulong)body.sessionId, (int)body.id));
 
                                 var telemetryDetails = new Dictionary<TelemetryEventDetail, BaseDetailValue>
                                 {
@@ -388,13 +388,13 @@ namespace DSARestService
                     case @"selfupdate/islatest":
                         telemetrySessionId = DsaSharedCore.Telemetry.BeginSession(_telemetrySessionStart, TelemetrySession.RestApi, TelemetrySessionDetail.RestApiName,
                             new TelemetryRestApiNameValue(TelemetryRestApiNameValueEnum.SelfUpdateIsLatest));
-                        if (IsSupportedVerb(method, response, @"GET", telemetrySessionId, TelemetryRestApiNameValueEnum.SelfUpdateIsLatest))
+                        if (IsSupportedVerb(method, response, ApiMethod.HTTP_METHOD_GET, telemetrySessionId, TelemetryRestApiNameValueEnum.SelfUpdateIsLatest))
                         {
-                            var s = new SelfUpdate();
+                            var selfUpdate = new SelfUpdate();
                             // The out flag and the returned object are separate values. The out
                             // flag chooses which telemetry event is recorded, and the response
                             // always carries the object with status 200.
-                            var isLatest = s.IsLatest(out var isLatestResult);
+                            var isLatest = selfUpdate.IsLatest(out var isLatestResult);
                             response.Populate(200, null, isLatest);
                             if (!isLatestResult)
                             {
@@ -421,13 +421,13 @@ namespace DSARestService
                             new TelemetryRestApiNameValue(TelemetryRestApiNameValueEnum.SelfUpdateUpdate));
                         // A POST first fails the PUT check, which leaves a 405 in the response and
                         // records an invalid-arguments event. The POST check then passes, and the
-                        // 200 at 362 replaces that 405. A verb that is neither runs both checks,
+                        // 200 below replaces that 405. A verb that is neither runs both checks,
                         // and the second 405 stands.
-                        if (IsSupportedVerb(method, response, @"PUT", telemetrySessionId, TelemetryRestApiNameValueEnum.SelfUpdateUpdate) ||
-                            IsSupportedVerb(method, response, @"POST", telemetrySessionId, TelemetryRestApiNameValueEnum.SelfUpdateUpdate))
+                        if (IsSupportedVerb(method, response, ApiMethod.HTTP_METHOD_PUT, telemetrySessionId, TelemetryRestApiNameValueEnum.SelfUpdateUpdate) ||
+                            IsSupportedVerb(method, response, ApiMethod.HTTP_METHOD_POST, telemetrySessionId, TelemetryRestApiNameValueEnum.SelfUpdateUpdate))
                         {
-                            var s = new SelfUpdate();
-                            var result = s.Update();
+                            var selfUpdate = new SelfUpdate();
+                            var result = selfUpdate.Update();
                             // The HTTP status is 200 whether the update succeeded or failed. The
                             // outcome is recorded only in telemetry.
                             response.Populate(200, null, new object());
@@ -457,16 +457,16 @@ namespace DSARestService
                     case @"install":
                         telemetrySessionId = DsaSharedCore.Telemetry.BeginSession(_telemetrySessionStart, TelemetrySession.RestApi, TelemetrySessionDetail.RestApiName,
                             new TelemetryRestApiNameValue(TelemetryRestApiNameValueEnum.Install));
-                        if (IsSupportedVerb(method, response, @"POST", telemetrySessionId, TelemetryRestApiNameValueEnum.Install))
+                        if (IsSupportedVerb(method, response, ApiMethod.HTTP_METHOD_POST, telemetrySessionId, TelemetryRestApiNameValueEnum.Install))
                         {
-                            if (method.Parameters.ContainsKey("__requestbody"))
+                            if (method.Parameters.ContainsKey(ApiMethod.REQUEST_BODY_KEY))
                             {
-                                var body = JsonConvert.DeserializeObject<dynamic>(method.Parameters["__requestbody"]);
-                                var d = new Install();
+                                var body = JsonConvert.DeserializeObject<dynamic>(method.Parameters[ApiMethod.REQUEST_BODY_KEY]);
+                                var install = new Install();
                                 List<int> ids = body.ids.ToObject<List<int>>();
                                 // The third argument is always true here. The result is recorded
                                 // only in telemetry, as at the download branch.
-                                var result = d.Start((ulong)body.sessionId, ids, true);
+                                var result = install.Start((ulong)body.sessionId, ids, true);
                                 response.Populate(200, null, new object());
                                 // Install selections reuse the DownloadProductId detail key, which
                                 // keeps product ids comparable across download and install events.
@@ -503,14 +503,14 @@ namespace DSARestService
                         }
                         break;
                     case @"install/progress":
-                        if (IsSupportedVerb(method, response, @"GET"))
+                        if (IsSupportedVerb(method, response, ApiMethod.HTTP_METHOD_GET))
                         {
                             if (method.Parameters.ContainsKey("sessionid"))
                             {
                                 if (ulong.TryParse(method.Parameters["sessionid"], out var sessionId))
                                 {
-                                    var d = new Install();
-                                    response.Populate(200, null, d.GetProgress(sessionId));
+                                    var install = new Install();
+                                    response.Populate(200, null, install.GetProgress(sessionId));
                                 }
                                 else
                                 {
@@ -544,16 +544,16 @@ namespace DSARestService
                     case @"install/cancel":
                         telemetrySessionId = DsaSharedCore.Telemetry.BeginSession(_telemetrySessionStart, TelemetrySession.RestApi, TelemetrySessionDetail.RestApiName,
                             new TelemetryRestApiNameValue(TelemetryRestApiNameValueEnum.InstallCancel));
-                        if (IsSupportedVerb(method, response, @"POST", telemetrySessionId, TelemetryRestApiNameValueEnum.InstallCancel))
+                        if (IsSupportedVerb(method, response, ApiMethod.HTTP_METHOD_POST, telemetrySessionId, TelemetryRestApiNameValueEnum.InstallCancel))
                         {
-                            if (method.Parameters.ContainsKey("__requestbody"))
+                            if (method.Parameters.ContainsKey(ApiMethod.REQUEST_BODY_KEY))
                             {
-                                var body = JsonConvert.DeserializeObject<dynamic>(method.Parameters["__requestbody"]);
-                                var cancel = new Install();
+                                var body = JsonConvert.DeserializeObject<dynamic>(method.Parameters[ApiMethod.REQUEST_BODY_KEY]);
+                                var install = new Install();
 
                                 // The body shape matches download/cancel: "sessionId" plus one
                                 // "id".
-                                response.Populate(200, null, cancel.Cancel((ulong)body.sessionId, (int)body.id));
+                                response.Populate(200, null, install.Cancel((ulong)body.sessionId, (int)body.id));
 
                                 var telemetryDetails = new Dictionary<TelemetryEventDetail, BaseDetailValue>
                                 {
@@ -582,16 +582,14 @@ namespace DSARestService
                     case @"report/save":
                         telemetrySessionId = DsaSharedCore.Telemetry.BeginSession(_telemetrySessionStart, TelemetrySession.RestApi, TelemetrySessionDetail.RestApiName,
                             new TelemetryRestApiNameValue(TelemetryRestApiNameValueEnum.ReportSave));
-                        if (IsSupportedVerb(method, response, @"POST", telemetrySessionId, TelemetryRestApiNameValueEnum.ReportSave))
+                        if (IsSupportedVerb(method, response, ApiMethod.HTTP_METHOD_POST, telemetrySessionId, TelemetryRestApiNameValueEnum.ReportSave))
                         {
-                            if (method.Parameters.ContainsKey("__requestbody"))
+                            if (method.Parameters.ContainsKey(ApiMethod.REQUEST_BODY_KEY))
                             {
-                                var body = JsonConvert.DeserializeObject<dynamic>(method.Parameters["__requestbody"]);
-                                var r = new Report();
+                                var body = JsonConvert.DeserializeObject<dynamic>(method.Parameters[ApiMethod.REQUEST_BODY_KEY]);
+                                var report = new Report();
                                 // The empty-string message differs from the null used elsewhere.
-                                // The cast to object selects the Populate overload that takes a
-                                // data object.
-                                response.Populate(200, string.Empty, (object)r.ReportHtml((ulong)body.sessionId));
+                                response.Populate(200, string.Empty, report.ReportHtml((ulong)body.sessionId));
 
                                 DsaSharedCore.Telemetry.RecordEvent(telemetrySessionId, TelemetryEvent.DispatcherResponse,
                                     TelemetryEventDetail.RestApiName,
@@ -632,7 +630,7 @@ namespace DSARestService
             }
             // Runs after both success and the two catch blocks, so each session opened above is
             // ended exactly once. A rethrow from the detect branch that is not an
-            // ArgumentException is caught at 541, so it also reaches here.
+            // ArgumentException is caught by the general catch, so it also reaches here.
             DsaSharedCore.Telemetry.EndSession(telemetrySessionId);
             return response;
         }
@@ -655,8 +653,8 @@ namespace DSARestService
         static bool IsSupportedVerb(ApiMethod method, ApiResponse response, string verb, uint telemetrySessionId,
             TelemetryRestApiNameValueEnum telemetryRestApiNameValueEnum)
         {
-            var flag = (method.HttpMethod == verb);
-            if (!flag)
+            var isSupported = method.HttpMethod == verb;
+            if (!isSupported)
             {
                 response.Populate(405, @"Dispatcher.V1Dispatch: " + method.Method + " does not support " + method.HttpMethod);
                 if (telemetrySessionId != 0)
@@ -666,7 +664,7 @@ namespace DSARestService
                         new TelemetryRestApiNameValue(telemetryRestApiNameValueEnum));
                 }
             }
-            return flag;
+            return isSupported;
         }
         #endregion
     }

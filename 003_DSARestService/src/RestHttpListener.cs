@@ -19,11 +19,6 @@ namespace DSARestService
         /// probe the same list to find the service.
         /// </summary>
         private readonly int[] _httpBindingPorts = new int[] { 28385, 28386, 28387, 28388, 28389 };
-        /// <summary>
-        /// Must not exceed the length of _httpBindingPorts, or the port loop indexes past the
-        /// array.
-        /// </summary>
-        private readonly int _bindingPortCount = 5;
 
         //The base path for all API call
         private const string BASE_API_PATH = "/intel/";
@@ -123,7 +118,7 @@ namespace DSARestService
             var isSuccess = false;
 
             //Try to start listening on the ports
-            for (var i = 0; i < _bindingPortCount && !isSuccess; i++)
+            for (var i = 0; i < _httpBindingPorts.Length && !isSuccess; i++)
             {
                 // A failed attempt replaces _httpListener with a fresh instance, so each port is
                 // tried on a listener with no prefixes left over.
@@ -290,8 +285,8 @@ namespace DSARestService
             string origin = null;
             // GetHeader returns the header name exactly as the client sent it, or null. The value
             // is then read using that name.
-            var referrerField = GetHeader("Origin", httpRequest.Headers.AllKeys);
-            if (referrerField == null)
+            var originHeaderKey = GetHeader("Origin", httpRequest.Headers.AllKeys);
+            if (originHeaderKey == null)
             {
                 //IE doesn't set CORS header on same-origin requests, so fall back to old behavior for that specific browser.
                 if (IsIe(httpRequest.UserAgent))
@@ -333,7 +328,7 @@ namespace DSARestService
             }
             else //Origin header was found
             {
-                origin = httpRequest.Headers[referrerField];
+                origin = httpRequest.Headers[originHeaderKey];
 
                 if (!ValidOrigin(origin))
                 {
@@ -371,9 +366,9 @@ namespace DSARestService
             }
 
             // ApiMethod stores the request body under this reserved parameter name.
-            if (method.Parameters.ContainsKey("__requestbody"))
+            if (method.Parameters.ContainsKey(ApiMethod.REQUEST_BODY_KEY))
             {
-                DsaSharedCore.Logging.TraceInformation(string.Format("{0} Received request body data: {1}", requestId, GetBase64(method.Parameters["__requestbody"])), GetType());
+                DsaSharedCore.Logging.TraceInformation(string.Format("{0} Received request body data: {1}", requestId, GetBase64(method.Parameters[ApiMethod.REQUEST_BODY_KEY])), GetType());
             }
 
             // This is checked only after the origin check, so a preflight from an origin that is
