@@ -8,7 +8,6 @@ using DSASharedCore.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ClientController = DSAServiceCore.Controllers.Flow.ScanFlowController;
 
 namespace DSARestService
 {
@@ -36,14 +35,14 @@ namespace DSARestService
 
             DsaSharedCore.Localization.SetThreadCulture(userLanguage);
 
-            var controller = new ClientController(session.SessionData.CachedSettings, session.TelemetrySessionId);
+            var scanFlowController = new ScanFlowController(session.SessionData.CachedSettings, session.TelemetrySessionId);
             // The result is stored on the session before the download-directory check, so it stays
             // in the session even if the check below throws.
-            session.SessionData.DetectionResult = controller.Scan(userLanguage, true);
+            session.SessionData.DetectionResult = scanFlowController.Scan(userLanguage, true);
 
             if (string.IsNullOrWhiteSpace(session.SessionData.SessionDownloadDirectory))
             {
-                throw new DSAServiceCore.Models.NoSessionDownloadDirectoryException(
+                throw new NoSessionDownloadDirectoryException(
                     exceptionMessage: "unknown session download directory");
             }
 
@@ -148,12 +147,12 @@ namespace DSARestService
                 {
                     DsaSharedCore.Logging.TraceError("Failed to delete install states", e, GetType());
 
-                    var wdtErrorDetails = new Dictionary<TelemetryEventDetail, BaseDetailValue>
+                    var telemetryDetails = new Dictionary<TelemetryEventDetail, BaseDetailValue>
                 {
                     {TelemetryEventDetail.ErrorType, new TelemetryStringValue(e.GetType().ToString())},
                     {TelemetryEventDetail.HandledExceptionKind, new TelemetryHandledExceptionKind(TelemetryHandledExceptionKindEnum.OtherDetection)}
                 };
-                    DsaSharedCore.Telemetry.RecordEvent(session.TelemetrySessionId, TelemetryEvent.HandledException, wdtErrorDetails);
+                    DsaSharedCore.Telemetry.RecordEvent(session.TelemetrySessionId, TelemetryEvent.HandledException, telemetryDetails);
                 }
             }
             // Null means no stored key, no stored values, or a failed read; all are treated as a
@@ -172,7 +171,7 @@ namespace DSARestService
 
             // The manufacturer keys are always present, as null, so clients see the same shape
             // whether or not the vendor lookup runs.
-            var result = (new Dictionary<string, object>
+            var result = new Dictionary<string, object>
             {
                 {"sessionId", session.Id.ToString()},
                 {"isRestart", isRestart},
@@ -182,7 +181,7 @@ namespace DSARestService
                 {"ManufacturerName", null},
                 {"ManufacturerSupportLink", null},
                 {"ManufacturerSoftwareLink", null}
-            });
+            };
 
             // Vendor support links are looked up only when at least one update is an
             // OEM-customized graphics driver.
@@ -245,12 +244,12 @@ namespace DSARestService
             {
                 DsaSharedCore.Logging.TraceError("Failed to get previous scan data", e, GetType());
 
-                var wdtErrorDetails = new Dictionary<TelemetryEventDetail, BaseDetailValue>
+                var telemetryDetails = new Dictionary<TelemetryEventDetail, BaseDetailValue>
                 {
                     {TelemetryEventDetail.ErrorType, new TelemetryStringValue(e.GetType().ToString())},
                     {TelemetryEventDetail.HandledExceptionKind, new TelemetryHandledExceptionKind(TelemetryHandledExceptionKindEnum.RestartScanData)}
                 };
-                DsaSharedCore.Telemetry.RecordEvent(telemetrySessionId, TelemetryEvent.HandledException, wdtErrorDetails);
+                DsaSharedCore.Telemetry.RecordEvent(telemetrySessionId, TelemetryEvent.HandledException, telemetryDetails);
 
                 // Any failure is reported and treated as no previous scan, so detection continues.
                 return null;

@@ -104,7 +104,7 @@ namespace DSARestService
 
             try
             {
-                string downloadDirectory = ((ISettingsRead)DsaApp.Settings).GetDownloadDirectory();
+                string downloadDirectory = DsaApp.Settings.GetDownloadDirectory();
                 if (!string.IsNullOrWhiteSpace(downloadDirectory))  //Settings file has a download directory property, use this
                 {
                     var sessionData = _sessionsContainer.Sessions[sessionId].SessionData;
@@ -146,10 +146,10 @@ namespace DSARestService
                     foreach (var record in downloadProgressByRecordId.Keys)
                     {
                         ClientModels.DownloadStatus returnStatus = new ClientModels.DownloadStatus { Id = record };
-                        DSAServiceCore.Models.DownloadStatus d = downloadProgressByRecordId[record];
-                        returnStatus.Size = d.Size;
-                        returnStatus.BytesDownloaded = d.BytesDownloaded;
-                        returnStatus.Status = (int)d.Status;
+                        DSAServiceCore.Models.DownloadStatus downloadStatus = downloadProgressByRecordId[record];
+                        returnStatus.Size = downloadStatus.Size;
+                        returnStatus.BytesDownloaded = downloadStatus.BytesDownloaded;
+                        returnStatus.Status = (int)downloadStatus.Status;
                         downloadList.Add(returnStatus);
                     }
                 }

@@ -115,8 +115,8 @@ namespace DSARestService
                     foreach (var record in installProgressById.Keys)
                     {
                         ClientModels.InstallStatus returnStatus = new ClientModels.InstallStatus { Id = record };
-                        DSAServiceCore.Models.InstallStatus d = installProgressById[record];
-                        returnStatus.Status = (int)d.Status;
+                        DSAServiceCore.Models.InstallStatus installStatus = installProgressById[record];
+                        returnStatus.Status = (int)installStatus.Status;
                         installList.Add(returnStatus);
                     }
                 }

@@ -48,9 +48,9 @@ namespace DSARestService
             // Iterates over a snapshot so entries can be removed during the loop.
             foreach (var pair in Sessions.ToList())
             {
-                var sessionTimeout = DateTime.UtcNow - pair.Value.Timestamp;
+                var sessionAge = DateTime.UtcNow - pair.Value.Timestamp;
                 
-                if (sessionTimeout > _sessionTimeout)
+                if (sessionAge > _sessionTimeout)
                 {
                     Sessions.Remove(pair.Key);
 

@@ -20,16 +20,16 @@ namespace DSARestService
             try
             {
                 // The old .cer files were placed in the log directory. Missing files are skipped.
-                var localMachinePath = Path.Combine(DsaSharedCore.Logging.LogDirectory, "DSA_Local.cer");
-                var rootCaStorePath = Path.Combine(DsaSharedCore.Logging.LogDirectory, "DSA_Root_CA.cer");
+                var localCertificatePath = Path.Combine(DsaSharedCore.Logging.LogDirectory, "DSA_Local.cer");
+                var rootCaCertificatePath = Path.Combine(DsaSharedCore.Logging.LogDirectory, "DSA_Root_CA.cer");
 
-                if (File.Exists(localMachinePath))
+                if (File.Exists(localCertificatePath))
                 {
-                    File.Delete(localMachinePath);
+                    File.Delete(localCertificatePath);
                 }
-                if (File.Exists(rootCaStorePath))
+                if (File.Exists(rootCaCertificatePath))
                 {
-                    File.Delete(rootCaStorePath);
+                    File.Delete(rootCaCertificatePath);
                 }
 
                 // An exception deleting the files skips store removal, because both are in the
