@@ -136,11 +136,11 @@ namespace DSAServiceHelper
                     ChannelFactory<ITray> pipeFactory = null;
                     try
                     {
-                        var ep = new ServiceEndpoint(
+                        var endpoint = new ServiceEndpoint(
                             ContractDescription.GetContract(typeof(ITray)),
                             new NetNamedPipeBinding(NetNamedPipeSecurityMode.None),
                             new EndpointAddress("net.pipe://localhost/dsatray/tray"));
-                        using (pipeFactory = new ChannelFactory<ITray>(ep))
+                        using (pipeFactory = new ChannelFactory<ITray>(endpoint))
                         {
                             var proxy = pipeFactory.CreateChannel();
                             proxy.Stop();
@@ -234,8 +234,7 @@ namespace DSAServiceHelper
 
         public static string GetDsaUrl()
         {
-            var url = string.Empty;
-            if (!Common.GetDsaUrl(DsaSharedCore.Localization.GetCurrentCulture(), Common.IsProdBuild(), out url))
+            if (!Common.GetDsaUrl(DsaSharedCore.Localization.GetCurrentCulture(), Common.IsProdBuild(), out var url))
             {
                 return !Common.IsProdBuild() ? Resources.Resources.DsaBetaUrl : Resources.Resources.DsaUrl;
             }
