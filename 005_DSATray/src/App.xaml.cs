@@ -56,7 +56,7 @@ namespace DSATray
         public string CultureSetting { get; set; }
         public string SystemCulture { get; private set; }
 
-        private TaskbarIcon _tb;
+        private TaskbarIcon _taskbarIcon;
         private int _scanCheckInterval;
         private string _cultureSetting;
         private bool _pollingFailedEndpointMissing;
@@ -90,7 +90,7 @@ namespace DSATray
             // the shutdown code below tolerates null fields.
             if (!Common.IsRequiredDotNetVersionInstalled())
             {
-                _tb = (TaskbarIcon)FindResource("MyNotifyIcon");
+                _taskbarIcon = (TaskbarIcon)FindResource("MyNotifyIcon");
                 NotifyUserRebootWin7();
                 return;
             }
@@ -130,9 +130,9 @@ namespace DSATray
             // Dispose the tray icon so it does not remain in the notification area after exit.
             try
             {
-                if (_tb != null)
+                if (_taskbarIcon != null)
                 {
-                    _tb.Dispose();
+                    _taskbarIcon.Dispose();
                 }
                 else
                 {
@@ -175,7 +175,7 @@ namespace DSATray
                 DsaSharedCore.Logging.TraceInformation("Registered notification handlers", GetType());
             }
 
-            _tb = (TaskbarIcon)FindResource("MyNotifyIcon");
+            _taskbarIcon = (TaskbarIcon)FindResource("MyNotifyIcon");
 
             // A setting of zero makes the poll loop spin with no delay between calls. A negative
             // value other than -1 makes Task.Delay throw inside the background task.
@@ -402,7 +402,7 @@ namespace DSATray
             // dispatcher.
             Dispatcher.Invoke(() =>
             {
-                _tb.ToolTipText = GetToolTipText(lastCheckDetails.AvailableUpdates, lastCheck);
+                _taskbarIcon.ToolTipText = GetToolTipText(lastCheckDetails.AvailableUpdates, lastCheck);
             });
 
             // If the setting is absent or not a number, MinValue ticks is used, so any scan with
@@ -493,12 +493,12 @@ namespace DSATray
 
         private void NotifyUserWin7(int updatesAvailable)
         {
-            _tb?.ShowBalloonTip(DSATray.Resources.Resources.NotificationTitle, GetNotificationContent(updatesAvailable), BalloonIcon.Info);
+            _taskbarIcon?.ShowBalloonTip(DSATray.Resources.Resources.NotificationTitle, GetNotificationContent(updatesAvailable), BalloonIcon.Info);
         }
 
         private void NotifyUserRebootWin7()
         {
-            _tb?.ShowBalloonTip(DSATray.Resources.Resources.NotificationRebootTitle, DSATray.Resources.Resources.NotificationRebootBody, BalloonIcon.Info);
+            _taskbarIcon?.ShowBalloonTip(DSATray.Resources.Resources.NotificationRebootTitle, DSATray.Resources.Resources.NotificationRebootBody, BalloonIcon.Info);
         }
 
         /// <summary>
@@ -550,7 +550,7 @@ namespace DSATray
         /// </summary>
         public void UpdateContextMenu()
         {
-            _tb.DataContext = new ViewModels.NotifyIconViewModel();
+            _taskbarIcon.DataContext = new ViewModels.NotifyIconViewModel();
         }
     }
 }

@@ -44,9 +44,9 @@ namespace DSATray
 
             // Environment and detection-override panels are shown only in non-production builds.
             // Hidden still reserves their layout space.
-            bool isDevSpecialBuild = !Common.IsProdBuild();
-            SourceEnvironmentStackPanel.Visibility = isDevSpecialBuild ? Visibility.Visible : Visibility.Hidden;
-            OverrideIntelDetectionStackPanel.Visibility = isDevSpecialBuild ? Visibility.Visible : Visibility.Hidden;
+            bool isNotProdBuild = !Common.IsProdBuild();
+            SourceEnvironmentStackPanel.Visibility = isNotProdBuild ? Visibility.Visible : Visibility.Hidden;
+            OverrideIntelDetectionStackPanel.Visibility = isNotProdBuild ? Visibility.Visible : Visibility.Hidden;
         }
 
         private void SettingsScreen_Closing(object sender, CancelEventArgs e)

@@ -37,26 +37,26 @@ namespace DSATray.ViewModels
                 // listed below keep their existing header.
                 foreach (var item in trayMenu.Items)
                 {
-                    var mi = (MenuItem)item;
-                    switch (mi.Name)
+                    var menuItem = (MenuItem)item;
+                    switch (menuItem.Name)
                     {
                         case "CheckForNewDrivers":
-                            mi.Header = Resources.Resources.CheckForNewDrivers;
+                            menuItem.Header = Resources.Resources.CheckForNewDrivers;
                             break;
                         case "Settings":
-                            mi.Header = Resources.Resources.Settings;
+                            menuItem.Header = Resources.Resources.Settings;
                             break;
                         case "FrequentlyAskedQuestions":
-                            mi.Header = Resources.Resources.FrequentlyAskedQuestions;
+                            menuItem.Header = Resources.Resources.FrequentlyAskedQuestions;
                             break;
                         case "GetSupport":
-                            mi.Header = Resources.Resources.GetSupport;
+                            menuItem.Header = Resources.Resources.GetSupport;
                             break;
                         case "ProductImprovementOptIn":
-                            mi.Header = Resources.Resources.ProductImprovementOptIn;
+                            menuItem.Header = Resources.Resources.ProductImprovementOptIn;
                             break;
                         case "Exit":
-                            mi.Header = Resources.Resources.Exit;
+                            menuItem.Header = Resources.Resources.Exit;
                             break;
                     }
                 }
@@ -260,8 +260,7 @@ namespace DSATray.ViewModels
         /// </summary>
         private static string GetDsaUrl()
         {
-            string url;
-            if (Common.GetDsaUrl(DsaSharedCore.Localization.GetCurrentCulture(), Common.IsProdBuild(), out url))
+            if (Common.GetDsaUrl(DsaSharedCore.Localization.GetCurrentCulture(), Common.IsProdBuild(), out var url))
             {
                 return url;
             }
@@ -273,8 +272,7 @@ namespace DSATray.ViewModels
         /// </summary>
         private static string GetFaqUrl()
         {
-            string url;
-            if (Common.GetFaqUrl(DsaSharedCore.Localization.GetCurrentCulture(), out url))
+            if (Common.GetFaqUrl(DsaSharedCore.Localization.GetCurrentCulture(), out var url))
             {
                 return url;
             }
@@ -286,9 +284,7 @@ namespace DSATray.ViewModels
         /// </summary>
         private static string GetSupportUrl()
         {
-            string url;
-
-            if (Common.GetSupportUrl(DsaSharedCore.Localization.GetCurrentCulture(), out url))
+            if (Common.GetSupportUrl(DsaSharedCore.Localization.GetCurrentCulture(), out var url))
             {
                 return url;
             }
@@ -301,9 +297,7 @@ namespace DSATray.ViewModels
         /// </summary>
         private static string GetIcipUrl()
         {
-            string url;
-
-            if (Common.GetIcipUrl(DsaSharedCore.Localization.GetCurrentCulture(), out url))
+            if (Common.GetIcipUrl(DsaSharedCore.Localization.GetCurrentCulture(), out var url))
             {
                 return url;
             }

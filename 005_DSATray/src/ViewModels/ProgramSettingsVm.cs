@@ -58,8 +58,8 @@ namespace DSATray.ViewModels
             // Display text is computed only after this, so it shows the resolved path.
             DownloadDirectory = DownloadController.GetDownloadDirectory(DownloadDirectory);
 
-            DisplayedDownloadDirectory = SetDisplayedDirectory(DownloadDirectory);
-            DisplayedLogDirectory = SetDisplayedDirectory(LogDirectory);
+            DisplayedDownloadDirectory = GetDisplayedDirectory(DownloadDirectory);
+            DisplayedLogDirectory = GetDisplayedDirectory(LogDirectory);
 
             // Must stay last. Any setter called after this line would mark the freshly loaded
             // settings as changed.
@@ -320,8 +320,8 @@ namespace DSATray.ViewModels
 
                 DownloadDirectory = DownloadController.GetDownloadDirectory(DownloadDirectory);
 
-                DisplayedDownloadDirectory = SetDisplayedDirectory(DownloadDirectory);
-                DisplayedLogDirectory = SetDisplayedDirectory(LogDirectory);
+                DisplayedDownloadDirectory = GetDisplayedDirectory(DownloadDirectory);
+                DisplayedLogDirectory = GetDisplayedDirectory(LogDirectory);
 
                 // Reset last for the same reason as in the constructor.
                 SettingsHaveChanged = false;
@@ -360,7 +360,7 @@ namespace DSATray.ViewModels
                     }
 
                     LogDirectory = directory;
-                    DisplayedLogDirectory = SetDisplayedDirectory(directory);
+                    DisplayedLogDirectory = GetDisplayedDirectory(directory);
                 }));
             }
         }
@@ -381,7 +381,7 @@ namespace DSATray.ViewModels
                     }
 
                     DownloadDirectory = directory;
-                    DisplayedDownloadDirectory = SetDisplayedDirectory(directory);
+                    DisplayedDownloadDirectory = GetDisplayedDirectory(directory);
                 }));
             }
         }
@@ -411,7 +411,7 @@ namespace DSATray.ViewModels
         /// "D:...\Logs", because Path.Combine adds no separator after a drive colon. A trailing
         /// separator makes the last segment empty.
         /// </summary>
-        private string SetDisplayedDirectory(string directory)
+        private string GetDisplayedDirectory(string directory)
         {
             if (directory.Length <= 60)
             {
