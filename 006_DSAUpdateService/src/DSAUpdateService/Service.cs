@@ -103,7 +103,7 @@ namespace DSAUpdateService
             LoggingBaseClass.TraceMethodStart(GetType());
             // This blocks until telemetry is flushed. If telemetry creation failed during startup,
             // Telemetry is still the NoTelemetry it starts as.
-            bool result = DsaSharedCore.Telemetry.Close().Result;
+            DsaSharedCore.Telemetry.Close().Wait();
             if (_updateCommunicationHost != null)
             {
                 try
@@ -151,11 +151,11 @@ namespace DSAUpdateService
                 this._eventLog = new EventLog();
                 // Creating an event source needs administrative rights. The service runs as
                 // LocalSystem, and any failure is only logged.
-                if (!EventLog.SourceExists("DSAUpdateService")) 
+                if (!EventLog.SourceExists(ServiceName)) 
                 { 
-                    EventLog.CreateEventSource("DSAUpdateService", null);
+                    EventLog.CreateEventSource(ServiceName, null);
                 }
-                this._eventLog.Source = "DSAUpdateService";
+                this._eventLog.Source = ServiceName;
             }
             catch (Exception exception)
             {
@@ -218,7 +218,7 @@ namespace DSAUpdateService
                         { TelemetryEventDetail.UpdateLatestVersion, new TelemetryStringValue(latestVersion.VersionNumber.ToString()) }
                     };
                     // On success the method returns before cleanup and before scheduling the next
-                    // poll. The installer started from the temp file may still be running, and no
+                    // poll. The installer started from the downloaded file may still be running, and no
                     // further poll is queued in this process.
                     if (result == SelfUpdateResult.Success)
                     {
