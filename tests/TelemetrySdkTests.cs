@@ -12,8 +12,10 @@ using Xunit;
 
 namespace Tests
 {
-    public class TelemetrySdkTests
+    public sealed class TelemetrySdkTests : IDisposable
     {
+        private readonly List<Telemetry> _initialized = new List<Telemetry>();
+
         private static TelemetryConfig Config(string policyUrl, string appVersion = "1.0.0") => new TelemetryConfig
         {
             TelemetryId = "5a0c1d2e-3f40-4152-8637-48596a7b8c9d",
@@ -23,7 +25,18 @@ namespace Tests
             PolicyUrl = policyUrl
         };
 
-        private static Telemetry Init(TelemetryConfig config) => Telemetry.InitializeAsync(config).GetAwaiter().GetResult();
+        private Telemetry Init(TelemetryConfig config)
+        {
+            var telemetry = Telemetry.InitializeAsync(config).GetAwaiter().GetResult();
+            if (telemetry != null)
+            {
+                _initialized.Add(telemetry);
+            }
+            return telemetry;
+        }
+
+        // Each telemetry is flushed and closed while the test host runs: left to its finalizer, the flush at exit can hang the host.
+        public void Dispose() => _initialized.ForEach(telemetry => telemetry.Dispose());
 
         private static string[] StoreFiles(TelemetryConfig config) =>
             Directory.GetFiles(Path.Combine(config.StoreFolder, config.AppName), "*.json", SearchOption.AllDirectories);
