@@ -39,17 +39,17 @@ namespace Intel
         /// </summary>
         public static PolicyException Create(string message, PolicyErrorType errorType, Exception innerException = null)
         {
-            PolicyException p = null;
+            PolicyException exception = null;
             if (innerException != null)
             {
-                p = new PolicyException(message, innerException);
+                exception = new PolicyException(message, innerException);
             }
             else
             {
-                p = new PolicyException(message);
+                exception = new PolicyException(message);
             }
-            p.ErrorType = errorType;
-            return p;
+            exception.ErrorType = errorType;
+            return exception;
         }
         #endregion
     }
@@ -75,17 +75,17 @@ namespace Intel
 
         public static TelemetryException Create(string message, TelemetryErrorType errorType, Exception innerException = null)
         {
-            TelemetryException p = null;
+            TelemetryException exception = null;
             if (innerException != null)
             {
-                p = new TelemetryException(message, innerException);
+                exception = new TelemetryException(message, innerException);
             }
             else
             {
-                p = new TelemetryException(message);
+                exception = new TelemetryException(message);
             }
-            p.ErrorType = errorType;
-            return p;
+            exception.ErrorType = errorType;
+            return exception;
         }
         #endregion
     }
@@ -106,7 +106,7 @@ namespace Intel
         internal const string policyUrl = "https://telemetry.example/telemetry-policy/{0}/policy.json";
         private Stream policyStream = null;
         private TelemetryPolicy masterPolicy = null;
-        private string oProxy;
+        private string configuredProxy;
         #endregion
 
         #region Internal members
@@ -126,7 +126,7 @@ namespace Intel
                 throw new ArgumentException("Must supply a valid telemetry config");
             }
 
-            oProxy = config.InternetProxy;
+            configuredProxy = config.InternetProxy;
             telemetryConfig = config;
             policyStream = policy;
         }
@@ -151,7 +151,7 @@ namespace Intel
             // If we don't have a policy stream or are being
             // forced to load from server, start an async request
             //
-            HttpClient client = await testNetworkConnectionAsync(oProxy);
+            HttpClient client = await testNetworkConnectionAsync(configuredProxy);
             // The fallback order is configured proxy, then no proxy (only if one was configured),
             // then the corporate proxy. The first one that returns a parseable test policy wins.
             if (client == null)
@@ -163,10 +163,10 @@ namespace Intel
                 // the proxy, we set the proxy to null (and telemetry
                 // connection attempts will now not use the proxy)
                 //
-                if (!string.IsNullOrEmpty(oProxy))
+                if (!string.IsNullOrEmpty(configuredProxy))
                 {
                     // Retry with no proxy at all. On success the config's proxy is cleared so
-                    // later telemetry calls go direct. The local oProxy is not changed, so the
+                    // later telemetry calls go direct. The local configuredProxy is not changed, so the
                     // next load still tries the configured proxy first.
                     client = await testNetworkConnectionAsync();
                     if (client != null)
@@ -182,7 +182,7 @@ namespace Intel
                 // proxy, we'll try that since the likelihood is true that telemetry
                 // connections will need to use that proxy
                 //
-                if (client == null && IntelInternetProxy != oProxy)
+                if (client == null && IntelInternetProxy != configuredProxy)
                 {
                     client = await testNetworkConnectionAsync(IntelInternetProxy);
                     if (client != null)

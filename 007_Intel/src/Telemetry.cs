@@ -225,59 +225,55 @@ namespace Intel
             // Policy load succeeded, policy OK for this enabling mode.
             // Try upload to the cloud.
 
-            var telemList = await ReadTelemetryListFromStoreAsync();
+            var storedTelemetryList = await ReadTelemetryListFromStoreAsync();
             // Data stored by earlier failed flushes is uploaded before the current payload; a
             // failed upload leaves its file in place for the next flush.
-            foreach (var telem in telemList)
+            foreach (var storedTelemetry in storedTelemetryList)
             {
-                Trace.TraceInformation($"uploading telemetry data from store file: '{telem.Key}'");
-                (bool successStoredTelemetry, string responseStoredTelemetry) = await TelemetryCommon.UploadTelemetryAsync(this, telem.Value);
+                Trace.TraceInformation($"uploading telemetry data from store file: '{storedTelemetry.Key}'");
+                (bool successStoredTelemetry, string responseStoredTelemetry) = await TelemetryCommon.UploadTelemetryAsync(this, storedTelemetry.Value);
                 Trace.TraceInformation($"telemetry upload {(successStoredTelemetry ? "succeeded" : "failed")}. response: {(string.IsNullOrEmpty(responseStoredTelemetry) ? "<none>" : responseStoredTelemetry)}");
                 // A store file is deleted only after its own upload succeeded, independent of the
                 // other files.
-                if (successStoredTelemetry && File.Exists(telem.Key))
+                if (successStoredTelemetry && File.Exists(storedTelemetry.Key))
                 {
-                    File.Delete(telem.Key);
-                    Trace.TraceInformation($"deleted telemetry store file '{telem.Key}'");
+                    File.Delete(storedTelemetry.Key);
+                    Trace.TraceInformation($"deleted telemetry store file '{storedTelemetry.Key}'");
                 }
             }
 
-            var attachList = await ReadAttachmentsListFromStoreAsync();
-            foreach (var atc in attachList)
+            var storedAttachmentsList = await ReadAttachmentsListFromStoreAsync();
+            foreach (var storedAttachments in storedAttachmentsList)
             {
-                Trace.TraceInformation($"uploading attachments from store file: '{atc.Key}'");
-                (int totalAttachmentsA, int uploadedAttachmentsA) = await TelemetryCommon.UploadAttachmentsAsync(this, atc.Value.AttachmentsList);
-                Trace.TraceInformation($"{uploadedAttachmentsA}/{totalAttachmentsA} attachments uploaded");
+                Trace.TraceInformation($"uploading attachments from store file: '{storedAttachments.Key}'");
+                (int totalStoredAttachments, int uploadedStoredAttachments) = await TelemetryCommon.UploadAttachmentsAsync(this, storedAttachments.Value.AttachmentsList);
+                Trace.TraceInformation($"{uploadedStoredAttachments}/{totalStoredAttachments} attachments uploaded");
                 // All-or-nothing per store file: if even one attachment fails, for example 2 of 3
                 // uploaded, the store file and its temp files are kept and the whole entry is
                 // retried.
-                if (uploadedAttachmentsA == totalAttachmentsA)
+                if (uploadedStoredAttachments == totalStoredAttachments)
                 {
-                    if (File.Exists(atc.Key))
+                    if (File.Exists(storedAttachments.Key))
                     {
-                        File.Delete(atc.Key);
-                        Trace.TraceInformation($"deleted attachments store file '{atc.Key}'");
+                        File.Delete(storedAttachments.Key);
+                        Trace.TraceInformation($"deleted attachments store file '{storedAttachments.Key}'");
                     }
-                    foreach (var tmp in atc.Value.TempsList)
+                    foreach (var tempFile in storedAttachments.Value.TempsList)
                     {
-                        if (File.Exists(tmp))
+                        if (File.Exists(tempFile))
                         {
-                            File.Delete(tmp);
-                            Trace.TraceInformation($"deleted temporary file '{tmp}'");
+                            File.Delete(tempFile);
+                            Trace.TraceInformation($"deleted temporary file '{tempFile}'");
                         }
                     }
                 }
             }
 
-            (bool successTelemetry, string responseTelemetry) result1 = await TelemetryCommon.UploadTelemetryAsync(this, telemetryPayload);
-            bool successTelemetry = result1.successTelemetry;
-            string responseTelemetry = result1.responseTelemetry;
+            (bool successTelemetry, string responseTelemetry) = await TelemetryCommon.UploadTelemetryAsync(this, telemetryPayload);
 
             Trace.TraceInformation($"telemetry upload {(successTelemetry ? "succeeded" : "failed")}. response: {(string.IsNullOrEmpty(responseTelemetry) ? "<none>" : responseTelemetry)}");
 
-            (int totalAttachments, int uploadedAttachments) result2 = await TelemetryCommon.UploadAttachmentsAsync(this, attachments.AttachmentsList);
-            int totalAttachments = result2.totalAttachments;
-            int uploadedAttachments = result2.uploadedAttachments;
+            (int totalAttachments, int uploadedAttachments) = await TelemetryCommon.UploadAttachmentsAsync(this, attachments.AttachmentsList);
 
             Trace.TraceInformation($"{uploadedAttachments}/{totalAttachments} attachments uploaded");
 
@@ -430,15 +426,15 @@ namespace Intel
 
             // isDefault false makes the constructor add a session-start story entry carrying the
             // name and segments.
-            TelemetrySession res = new TelemetrySession(timestamp, telemetryPolicy.telemetryConfig.TelemetryId, false, name, segments);
+            TelemetrySession session = new TelemetrySession(timestamp, telemetryPolicy.telemetryConfig.TelemetryId, false, name, segments);
             // The session joins the list under sessionsLock so a concurrent flush sees either none
             // or all of it.
             lock (sessionsLock)
             {
-                sessions.Add(res);
+                sessions.Add(session);
             }
 
-            return res;
+            return session;
         }
 
 
@@ -542,14 +538,14 @@ namespace Intel
                         // stream.Length cast to int.
                         await stream.ReadAsync(bytes, 0, (int)stream.Length);
                         string json = System.Text.Encoding.UTF8.GetString(bytes);
-                        TelemetryPayload scT = new TelemetryPayload();
+                        TelemetryPayload payload = new TelemetryPayload();
                         // Files that fail to deserialize are skipped and left on disk, so they are
                         // read again on every flush.
-                        if (Utils.DeserializeJsonToObject<TelemetryPayload>(json, ref scT) == true)
+                        if (Utils.DeserializeJsonToObject<TelemetryPayload>(json, ref payload) == true)
                         {
                             // The key is the full path, which the flush uses to delete the file
                             // after a successful upload.
-                            telemetryList[file] = scT;
+                            telemetryList[file] = payload;
                         }
                     }
                 }
@@ -576,12 +572,12 @@ namespace Intel
                         byte[] bytes = new byte[stream.Length];
                         await stream.ReadAsync(bytes, 0, (int)stream.Length);
                         string json = System.Text.Encoding.UTF8.GetString(bytes);
-                        Attachments atch = new Attachments();
-                        if (Utils.DeserializeJsonToObject<Attachments>(json, ref atch) == true)
+                        Attachments attachments = new Attachments();
+                        if (Utils.DeserializeJsonToObject<Attachments>(json, ref attachments) == true)
                         {
                             // The key is the full path, which the flush uses to delete this store
                             // file after all its attachments were uploaded.
-                            attachmentsList[file] = atch;
+                            attachmentsList[file] = attachments;
                         }
                     }
                 }

@@ -41,7 +41,7 @@ namespace Intel
     internal class PresignedUrlResponse
     {
         [DataMember(Name = "error", IsRequired = true, Order = 1)]
-        internal bool ErrorOcurred { get; set; } = true;
+        internal bool ErrorOccurred { get; set; } = true;
 
         [DataMember(Name = "id", EmitDefaultValue = false, Order = 2)]
         internal string Id { get; set; }

@@ -188,21 +188,21 @@ namespace Intel
 				Trace.TraceError("null StoryEntry");
 				return null;
 			}
-			TelemetryPayload.Report.StoryAttachment StoryAttachment = new TelemetryPayload.Report.StoryAttachment(storyEntry)
+			TelemetryPayload.Report.StoryAttachment storyAttachment = new TelemetryPayload.Report.StoryAttachment(storyEntry)
 			{
 				Guid = guid,
 				Size = size,
-				ContentEncoding = (segments != null && segments.ContainsKey("ce")) ? segments["ce"] : "raw"
+				ContentEncoding = (segments != null && segments.ContainsKey(Telemetry.Attachment_Dictionary_Key_ContentEncoding)) ? segments[Telemetry.Attachment_Dictionary_Key_ContentEncoding] : "raw"
 			};
-			if (segments != null && segments.ContainsKey("e"))
+			if (segments != null && segments.ContainsKey(Telemetry.Attachment_Dictionary_Key_FileExtension))
 			{
-				StoryAttachment.Extension = segments["e"];
+				storyAttachment.Extension = segments[Telemetry.Attachment_Dictionary_Key_FileExtension];
 			}
 			return new AttachmentMetadata
 			{
 				PostID = Guid.NewGuid().ToString().ToLowerInvariant(),
 				TelemetryID = telemetryId,
-				Attachment = StoryAttachment
+				Attachment = storyAttachment
 			};
 		}
 		internal static TelemetryPayload CreateTelemetryPayload(Telemetry telemetry, bool flushAll)
@@ -220,17 +220,17 @@ namespace Intel
 				DeviceID = deviceId.Item1,
 				DeviceIDSource = deviceId.Item2
 			};
-			var SdkEnv = TelemetryEnvironment.GetEnvInformation();
-			SdkEnv.SdkVersion = SDKVersion;
-			SdkEnv.AppVersion = telemetry.telemetryPolicy.telemetryConfig.AppVersion;
+			var sdkEnvironment = TelemetryEnvironment.GetEnvInformation();
+			sdkEnvironment.SdkVersion = SDKVersion;
+			sdkEnvironment.AppVersion = telemetry.telemetryPolicy.telemetryConfig.AppVersion;
 			if (telemetry.telemetryPolicy.telemetryConfig.Segments != null)
 			{
-				SdkEnv.EnvDictionary = telemetry.telemetryPolicy.telemetryConfig.Segments;
+				sdkEnvironment.EnvDictionary = telemetry.telemetryPolicy.telemetryConfig.Segments;
 			}
 			var report = new TelemetryPayload.Report
 			{
 				UserID = Utils.GetUserId(telemetry.telemetryPolicy.telemetryConfig.StoreFolder, telemetry.telemetryOptions.GetPostUserIdType()),
-				Environment = SdkEnv
+				Environment = sdkEnvironment
 			};
 			// The default session is always ended before its events are copied. The other sessions
 			// are ended only when flushAll is set.
@@ -241,8 +241,8 @@ namespace Intel
 			// NOTE: a bit parpanoid, don't let the default session to modify its session attachments
 			lock (telemetry.defaultSession.attachmentsLock)
 			{
-				foreach (var a in telemetry.defaultSession.SessionAttachments) {
-					stories.Add(a.Key.Attachment);
+				foreach (var attachment in telemetry.defaultSession.SessionAttachments) {
+					stories.Add(attachment.Key.Attachment);
 				}
 			}
 			// Each session contributes a separate story list, and a session with no entries adds
@@ -254,23 +254,23 @@ namespace Intel
 			// NOTE: a bit parpanoid, sessions might be created by different threads in parallel
 			lock (telemetry.sessionsLock)
 			{
-				foreach (var s in telemetry.sessions)
+				foreach (var session in telemetry.sessions)
 				{
 					if (flushAll)
 					{
-						s.EndSession();
+						session.EndSession();
 					}
-					List<TelemetryPayload.Report.StoryEntry> stories2 = new List<TelemetryPayload.Report.StoryEntry>(s.SessionEvents);
+					List<TelemetryPayload.Report.StoryEntry> sessionStories = new List<TelemetryPayload.Report.StoryEntry>(session.SessionEvents);
 					// NOTE: a bit parpanoid, don't let the sessions to modify their session attachments
-					lock (s.attachmentsLock)
+					lock (session.attachmentsLock)
 					{
-						foreach (var a in s.SessionAttachments) {
-							stories2.Add(a.Key.Attachment);
+						foreach (var attachment in session.SessionAttachments) {
+							sessionStories.Add(attachment.Key.Attachment);
 						}
 					}
-					if (stories2 != null && stories2.Count > 0)
+					if (sessionStories != null && sessionStories.Count > 0)
 					{
-						report.Stories.Add(stories2);
+						report.Stories.Add(sessionStories);
 					}
 				}
 			}
@@ -303,11 +303,11 @@ namespace Intel
 			}
 			// This PostID is new for each request and is separate from the PostID inside the
 			// payload.
-			string PostID = Guid.NewGuid().ToString()?.ToLowerInvariant();
+			string postId = Guid.NewGuid().ToString()?.ToLowerInvariant();
 			// The signature covers the post id, the telemetry id and the user agent, along with
 			// the compressed body. Those same values travel in the Pid and Tid headers and in
 			// User-Agent, so any change to one side must be matched on the other.
-			var authSignature = Utils.GetHMAC(PostID + telemetry.telemetryPolicy.telemetryConfig.TelemetryId + UserAgent, payloadDataGzip);
+			var authSignature = Utils.GetHMAC(postId + telemetry.telemetryPolicy.telemetryConfig.TelemetryId + UserAgent, payloadDataGzip);
 			if (string.IsNullOrWhiteSpace(authSignature))
 			{
 				Trace.TraceError("failed to generate hash for telemetry payload");
@@ -317,7 +317,7 @@ namespace Intel
 			{ "Accept", "application/json" },
 			{ "User-Agent", UserAgent },
 			{ "X-Intel-Telemetry-Utc", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString() },
-			{ "X-Intel-Telemetry-Pid", PostID },
+			{ "X-Intel-Telemetry-Pid", postId },
 			{ "X-Intel-Telemetry-Tid", telemetry.telemetryPolicy.telemetryConfig.TelemetryId },
 			{ "X-Intel-Telemetry-Sig", authSignature }};
 			string url = telemetry.telemetryPolicy.GetEventUrl();
@@ -387,8 +387,8 @@ namespace Intel
 				Trace.TraceError("failed to compress attachment metadata payload");
 				return null;
 			}
-			string PostID = Guid.NewGuid().ToString()?.ToLowerInvariant();
-			var authSignature = Utils.GetHMAC(PostID + policy.telemetryConfig.TelemetryId + UserAgent, metadataDataGzip);
+			string postId = Guid.NewGuid().ToString()?.ToLowerInvariant();
+			var authSignature = Utils.GetHMAC(postId + policy.telemetryConfig.TelemetryId + UserAgent, metadataDataGzip);
 			if (string.IsNullOrWhiteSpace(authSignature))
 			{
 				Trace.TraceError("failed to generate hash for attachment metadata payload");
@@ -398,7 +398,7 @@ namespace Intel
 			{ "Accept", "application/json" },
 			{ "User-Agent", UserAgent },
 			{ "X-Intel-Telemetry-Utc", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString() },
-			{ "X-Intel-Telemetry-Pid", PostID },
+			{ "X-Intel-Telemetry-Pid", postId },
 			{ "X-Intel-Telemetry-Tid", policy.telemetryConfig.TelemetryId },
 			{ "X-Intel-Telemetry-Sig", authSignature }};
 			var urls = policy.GetDirectUploadUrls();
@@ -434,12 +434,12 @@ namespace Intel
 				return null;
 			}
 			var presignedUrlResponse = new PresignedUrlResponse();
-			if (!Utils.DeserializeJsonToObject(responseContent, ref presignedUrlResponse) || presignedUrlResponse.ErrorOcurred)
+			if (!Utils.DeserializeJsonToObject(responseContent, ref presignedUrlResponse) || presignedUrlResponse.ErrorOccurred)
 			{
 				Trace.TraceError("failed to parse response");
 				return null;
 			}
-			Trace.TraceInformation("error: {0}", presignedUrlResponse.ErrorOcurred);
+			Trace.TraceInformation("error: {0}", presignedUrlResponse.ErrorOccurred);
 			if (!string.IsNullOrEmpty(presignedUrlResponse.Id))
 			{
 				Trace.TraceInformation("id: {0}", presignedUrlResponse.Id);
@@ -450,9 +450,9 @@ namespace Intel
 			}
 			if (presignedUrlResponse.Urls != null && presignedUrlResponse.Urls.Count > 0)
 			{
-				foreach (string presignedurl in presignedUrlResponse.Urls)
+				foreach (string presignedUrl in presignedUrlResponse.Urls)
 				{
-					Trace.TraceInformation("url: {0}", presignedurl);
+					Trace.TraceInformation("url: {0}", presignedUrl);
 				}
 			}
 			Trace.TraceInformation("bucket: {0}", presignedUrlResponse.Bucket);
@@ -491,9 +491,9 @@ namespace Intel
 			}
 			if (presignedUrlResponse.Urls != null)
 			{
-				foreach (string presignedurl in presignedUrlResponse.Urls)
+				foreach (string presignedUrl in presignedUrlResponse.Urls)
 				{
-					duParams.Chunks.Add(new DirectUploadParams.ChunkInfo { PresignedUrl = presignedurl });
+					duParams.Chunks.Add(new DirectUploadParams.ChunkInfo { PresignedUrl = presignedUrl });
 				}
 			}
 			// calculate chunk offset and size
@@ -526,7 +526,7 @@ namespace Intel
 			}
 			return duParams;
 		}
-		internal static async Task<DirectUploadParams.ChunkInfo> UploadChunkAsync(string file, DirectUploadParams.ChunkInfo chunkInfo, string proxy, string ssekms_keyid = null)
+		internal static async Task<DirectUploadParams.ChunkInfo> UploadChunkAsync(string file, DirectUploadParams.ChunkInfo chunkInfo, string proxy, string sseKmsKeyId = null)
 		{
 			if (!File.Exists(file))
 			{
@@ -559,11 +559,11 @@ namespace Intel
 			{ "Accept", "application/json" },
 			{ "User-Agent", UserAgent }};
 			// use SSE-KMS if key Id was provided
-			if (!string.IsNullOrEmpty(ssekms_keyid))
+			if (!string.IsNullOrEmpty(sseKmsKeyId))
 			{
 				// add headers for server side encryption with KMS key
 				customHeaders.Add("x-amz-server-side-encryption", "aws:kms");
-				customHeaders.Add("x-amz-server-side-encryption-aws-kms-key-id", ssekms_keyid);
+				customHeaders.Add("x-amz-server-side-encryption-aws-kms-key-id", sseKmsKeyId);
 			}
 			Trace.TraceInformation("http PUT to {0}: {1} bytes", chunkInfo.PresignedUrl, data.Count<byte>());
 			(var httpSucceeded, var responseContent, var responseHeaders) = await
@@ -631,8 +631,8 @@ namespace Intel
 				Trace.TraceError("failed to compress CompleteMultipartDirectUpload payload");
 				return false;
 			}
-			string PostID = Guid.NewGuid().ToString()?.ToLowerInvariant();
-			var authSignature = Utils.GetHMAC(PostID + policy.telemetryConfig.TelemetryId + UserAgent, payloadDataGzip);
+			string postId = Guid.NewGuid().ToString()?.ToLowerInvariant();
+			var authSignature = Utils.GetHMAC(postId + policy.telemetryConfig.TelemetryId + UserAgent, payloadDataGzip);
 			if (string.IsNullOrWhiteSpace(authSignature))
 			{
 				Trace.TraceError("failed to generate hash for CompleteMultipartDirectUpload payload");
@@ -642,7 +642,7 @@ namespace Intel
 			{ "Accept", "application/json" },
 			{ "User-Agent", UserAgent },
 			{ "X-Intel-Telemetry-Utc", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString() },
-			{ "X-Intel-Telemetry-Pid", PostID },
+			{ "X-Intel-Telemetry-Pid", postId },
 			{ "X-Intel-Telemetry-Tid", policy.telemetryConfig.TelemetryId },
 			{ "X-Intel-Telemetry-Sig", authSignature }};
 			var urls = policy.GetDirectUploadUrls();
@@ -716,8 +716,8 @@ namespace Intel
 				Trace.TraceError("failed to compress AbortMultipartDirectUpload payload");
 				return false;
 			}
-			string PostID = Guid.NewGuid().ToString()?.ToLowerInvariant();
-			var authSignature = Utils.GetHMAC(PostID + policy.telemetryConfig.TelemetryId + UserAgent, payloadDataGzip);
+			string postId = Guid.NewGuid().ToString()?.ToLowerInvariant();
+			var authSignature = Utils.GetHMAC(postId + policy.telemetryConfig.TelemetryId + UserAgent, payloadDataGzip);
 			if (string.IsNullOrWhiteSpace(authSignature))
 			{
 				Trace.TraceError("failed to generate hash for AbortMultipartDirectUpload payload");
@@ -727,7 +727,7 @@ namespace Intel
 			{ "Accept", "application/json" },
 			{ "User-Agent", UserAgent },
 			{ "X-Intel-Telemetry-Utc", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString() },
-			{ "X-Intel-Telemetry-Pid", PostID },
+			{ "X-Intel-Telemetry-Pid", postId },
 			{ "X-Intel-Telemetry-Tid", policy.telemetryConfig.TelemetryId },
 			{ "X-Intel-Telemetry-Sig", authSignature }};
 			var urls = policy.GetDirectUploadUrls();
@@ -739,7 +739,7 @@ namespace Intel
 			string url = urls["a"];
 			if (string.IsNullOrEmpty(url) || !Uri.IsWellFormedUriString(url, UriKind.Absolute))
 			{
-				Trace.TraceError("invalid uri for CompleteMultipartDirectUpload request");
+				Trace.TraceError("invalid uri for AbortMultipartDirectUpload request");
 				return false;
 			}
 			Trace.TraceInformation("http POST to {0}: {1} bytes", url, payloadDataGzip.Count<byte>());
@@ -754,7 +754,7 @@ namespace Intel
 			return true;
 		}
 		internal static (bool, DirectUploadParams) UploadAttachmentPayload(Policy policy, string file, DirectUploadParams duParams,
-																				int maxWorkerThreads, string ssekms_keyid = null)
+																				int maxWorkerThreads, string sseKmsKeyId = null)
 		{
 			if (policy == null)
 			{
@@ -785,7 +785,7 @@ namespace Intel
 			do
 			{
 				chunksUploaded = 0;
-				using var AllDone = new ManualResetEvent(false);
+				using var allDone = new ManualResetEvent(false);
 				int chunks = 0;
 				for (int i = 0; i < duParams.Chunks.Count; i++)
 				{
@@ -796,52 +796,52 @@ namespace Intel
 					{
 						// this chunk is already complete, continue
 						Interlocked.Increment(ref chunksUploaded);
-						// Every chunk, skipped or queued, increments chunks exactly once. AllDone
+						// Every chunk, skipped or queued, increments chunks exactly once. allDone
 						// fires when the last one is counted, whichever thread that happens on.
 						if (Interlocked.Increment(ref chunks) == duParams.Chunks.Count)
 						{
-							AllDone.Set();
+							allDone.Set();
 						}
 						continue;
 					}
 					// Copying i keeps each queued lambda on its own index. Without the copy, the
 					// lambdas would all read the loop variable after the loop has moved it on.
-					int myindex = i;
+					int chunkIndex = i;
 					ThreadPool.QueueUserWorkItem(async (o) =>
 					{
 						// The semaphore caps how many chunk uploads run at once at
 						// maxWorkerThreads. It is created once and shared across all retry passes.
 						await workerThreadsLimit.WaitAsync();
-						Trace.TraceInformation("worker thread {0}", myindex + 1);
-						Trace.TraceInformation("uploading chunk {0}/{1} ...", myindex + 1, duParams.Chunks.Count);
-						DirectUploadParams.ChunkInfo rChunkInfo = null;
+						Trace.TraceInformation("worker thread {0}", chunkIndex + 1);
+						Trace.TraceInformation("uploading chunk {0}/{1} ...", chunkIndex + 1, duParams.Chunks.Count);
+						DirectUploadParams.ChunkInfo uploadedChunkInfo = null;
 						try
 						{
-							rChunkInfo = await UploadChunkAsync(file, duParams.Chunks[myindex], policy.telemetryConfig.InternetProxy, ssekms_keyid);
+							uploadedChunkInfo = await UploadChunkAsync(file, duParams.Chunks[chunkIndex], policy.telemetryConfig.InternetProxy, sseKmsKeyId);
 						}
 						catch (Exception e)
 						{
 							// A chunk that failed this way is not uploaded and is sent again.
 							Trace.TraceError("Caught Exception: " + e);
-							duParams.Chunks[myindex].ETag = string.Empty;
+							duParams.Chunks[chunkIndex].ETag = string.Empty;
 						}
-						if (rChunkInfo != null)
+						if (uploadedChunkInfo != null)
 						{
-							duParams.Chunks[myindex] = rChunkInfo;
+							duParams.Chunks[chunkIndex] = uploadedChunkInfo;
 							Interlocked.Increment(ref chunksUploaded);
-							Trace.TraceInformation("chunk {0}/{1} uploaded", myindex + 1, duParams.Chunks.Count);
+							Trace.TraceInformation("chunk {0}/{1} uploaded", chunkIndex + 1, duParams.Chunks.Count);
 						}
-						// This increment must run even when the upload fails. Otherwise AllDone
+						// This increment must run even when the upload fails. Otherwise allDone
 						// would never be set, and WaitOne would block forever.
 						if (Interlocked.Increment(ref chunks) == duParams.Chunks.Count)
 						{
-							AllDone.Set();
+							allDone.Set();
 						}
 						workerThreadsLimit.Release();
 					});
 				}
 				Trace.TraceInformation("attempt #{0}", ++retryCount);
-				AllDone.WaitOne();
+				allDone.WaitOne();
 				Trace.TraceInformation("{0} out of {1} chunk(s) uploaded", chunksUploaded, duParams.Chunks.Count);
 			}
 			while (chunksUploaded != duParams.Chunks.Count && retryCount <= 3);
@@ -861,7 +861,7 @@ namespace Intel
 		}
 		// a wrapper method to use await on the original method
 		internal static Task<(bool, DirectUploadParams)> UploadAttachmentPayloadAsync(Policy policy, string file, DirectUploadParams duParams,
-																				int maxWorkerThreads, string ssekms_keyid = null)
+																				int maxWorkerThreads, string sseKmsKeyId = null)
 		{
 			// The synchronous upload blocks in WaitOne and GetResult. Running it on a pool thread
 			// and handing back the TaskCompletionSource task keeps callers from blocking while
@@ -871,8 +871,8 @@ namespace Intel
 			{
 				try
 				{
-					(var ret, var rchunks) = UploadAttachmentPayload(policy, file, duParams, maxWorkerThreads, ssekms_keyid);
-					tcs.SetResult((ret, rchunks));
+					(var succeeded, var uploadParams) = UploadAttachmentPayload(policy, file, duParams, maxWorkerThreads, sseKmsKeyId);
+					tcs.SetResult((succeeded, uploadParams));
 				}
 				catch (Exception ex)
 				{

@@ -283,17 +283,17 @@ namespace Intel
 
             // The buffer goes to a system temp file that is tracked for deletion, then is attached
             // like any file.
-            string tmp = Path.GetTempFileName();
-            File.WriteAllBytes(tmp, payload);
-            Trace.TraceInformation($"created temporary file '{tmp}'");
+            string tempFile = Path.GetTempFileName();
+            File.WriteAllBytes(tempFile, payload);
+            Trace.TraceInformation($"created temporary file '{tempFile}'");
             lock (tempFilesLock)
             {
                 // The temp file is tracked even if AttachFile below fails, so it is still cleaned
                 // up later.
-                tempFiles.Add(tmp);
+                tempFiles.Add(tempFile);
             }
 
-            return AttachFile(ref guid, timestamp, name, tmp, segments);
+            return AttachFile(ref guid, timestamp, name, tempFile, segments);
         }
 
         /// <summary>
@@ -357,44 +357,44 @@ namespace Intel
 
             // Caller segments are copied so the extension and size defaults added below never
             // change the caller's dictionary.
-            Dictionary<string, string> localDict = (segments != null) ? new Dictionary<string, string>(segments) : null;
-            if (localDict == null)
+            Dictionary<string, string> attachmentSegments = (segments != null) ? new Dictionary<string, string>(segments) : null;
+            if (attachmentSegments == null)
             {
-                localDict = new Dictionary<string, string>();
+                attachmentSegments = new Dictionary<string, string>();
                 // The extension is stored without dots, e.g. ".log" becomes "log"; a file with no
                 // extension yields an empty string.
-                localDict[Telemetry.Attachment_Dictionary_Key_FileExtension] = info.Extension.TrimStart(new char[] {'.'}).TrimEnd(new char[] {'.'});
-                localDict[Telemetry.Attachment_Dictionary_Key_Size] = info.Length.ToString();
+                attachmentSegments[Telemetry.Attachment_Dictionary_Key_FileExtension] = info.Extension.TrimStart(new char[] {'.'}).TrimEnd(new char[] {'.'});
+                attachmentSegments[Telemetry.Attachment_Dictionary_Key_Size] = info.Length.ToString();
             }
             else
             {
-                if (localDict.ContainsKey(Telemetry.Attachment_Dictionary_Key_FileExtension) == true)
+                if (attachmentSegments.ContainsKey(Telemetry.Attachment_Dictionary_Key_FileExtension) == true)
                 {
                     // A caller-given extension is normalized the same way, e.g. ".zip." becomes
                     // "zip".
-                    localDict[Telemetry.Attachment_Dictionary_Key_FileExtension] = localDict[Telemetry.Attachment_Dictionary_Key_FileExtension].TrimStart(new char[] {'.'}).TrimEnd(new char[] {'.'});
+                    attachmentSegments[Telemetry.Attachment_Dictionary_Key_FileExtension] = attachmentSegments[Telemetry.Attachment_Dictionary_Key_FileExtension].TrimStart(new char[] {'.'}).TrimEnd(new char[] {'.'});
                 }
                 else
                 {
-                    localDict[Telemetry.Attachment_Dictionary_Key_FileExtension] = info.Extension.TrimStart(new char[] { '.' }).TrimEnd(new char[] { '.' });
+                    attachmentSegments[Telemetry.Attachment_Dictionary_Key_FileExtension] = info.Extension.TrimStart(new char[] { '.' }).TrimEnd(new char[] { '.' });
                 }
 
                 // A caller-given size is kept; otherwise the size is the original file length in
                 // bytes.
-                if (localDict.ContainsKey(Telemetry.Attachment_Dictionary_Key_Size) == false)
+                if (attachmentSegments.ContainsKey(Telemetry.Attachment_Dictionary_Key_Size) == false)
                 {
-                    localDict[Telemetry.Attachment_Dictionary_Key_Size] = info.Length.ToString();
+                    attachmentSegments[Telemetry.Attachment_Dictionary_Key_Size] = info.Length.ToString();
                 }
             }
 
-            if (localDict.ContainsKey(Telemetry.Attachment_Dictionary_Key_ContentEncoding) == true)
+            if (attachmentSegments.ContainsKey(Telemetry.Attachment_Dictionary_Key_ContentEncoding) == true)
             {
                 // Only the exact values "zlib" and "gzip" trigger compression; any other encoding
                 // value passes the file through unchanged.
-                if ((localDict[Telemetry.Attachment_Dictionary_Key_ContentEncoding] == "zlib") || (localDict[Telemetry.Attachment_Dictionary_Key_ContentEncoding] == "gzip"))
+                if ((attachmentSegments[Telemetry.Attachment_Dictionary_Key_ContentEncoding] == "zlib") || (attachmentSegments[Telemetry.Attachment_Dictionary_Key_ContentEncoding] == "gzip"))
                 {
-                    string tmp = Utils.Compress(info.FullName, localDict[Telemetry.Attachment_Dictionary_Key_ContentEncoding]);
-                    if (string.IsNullOrEmpty(tmp) == true)
+                    string tempFile = Utils.Compress(info.FullName, attachmentSegments[Telemetry.Attachment_Dictionary_Key_ContentEncoding]);
+                    if (string.IsNullOrEmpty(tempFile) == true)
                     {
                         Trace.TraceError($"failed to compress file: '{info.FullName}'");
                         return false;
@@ -404,14 +404,14 @@ namespace Intel
                         // From here info points at the compressed file, so the uploaded path and
                         // the length in the metadata are the compressed ones, while the size
                         // segment set above keeps the uncompressed length.
-                        info = new FileInfo(tmp);
+                        info = new FileInfo(tempFile);
                         if (info.Exists == true)
                         {
-                            // tmp has the final size after compression
-                            Trace.TraceInformation($"created temporary file '{tmp}'");
+                            // tempFile has the final size after compression
+                            Trace.TraceInformation($"created temporary file '{tempFile}'");
                             lock (tempFilesLock)
                             {
-                                tempFiles.Add(tmp);
+                                tempFiles.Add(tempFile);
                             }
                         }
                     }
@@ -422,7 +422,7 @@ namespace Intel
             // so the caller sees a new value even when this call then fails.
             guid = Guid.NewGuid().ToString()?.ToLowerInvariant();
 
-            var attachmentMetadata = TelemetryCommon.CreateAttachmentMetadata(timestamp, telemetryId, name, guid, (ulong)info.Length, localDict);
+            var attachmentMetadata = TelemetryCommon.CreateAttachmentMetadata(timestamp, telemetryId, name, guid, (ulong)info.Length, attachmentSegments);
             if (attachmentMetadata == null)
             {
                 Trace.TraceError("failed to create AttachmentMetadata");
@@ -461,12 +461,12 @@ namespace Intel
             // check.
             lock (tempFilesLock)
             {
-                foreach (var tmp in tempFiles)
+                foreach (var tempFile in tempFiles)
                 {
-                    if (File.Exists(tmp) == true)
+                    if (File.Exists(tempFile) == true)
                     {
-                        File.Delete(tmp);
-                        Trace.TraceInformation($"deleted temporary file '{tmp}'");
+                        File.Delete(tempFile);
+                        Trace.TraceInformation($"deleted temporary file '{tempFile}'");
                     }
                 }
             }

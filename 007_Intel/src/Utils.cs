@@ -178,12 +178,12 @@ namespace Intel
         /// </summary>
         internal static string Compress(string file, string contentEncoding)
         {
-            string tmp = null;
+            string tempFile = null;
             try
             {
-                tmp = Path.GetTempFileName();
+                tempFile = Path.GetTempFileName();
                 byte[] data = File.ReadAllBytes(file);
-                using (var output = File.Create(tmp))
+                using (var output = File.Create(tempFile))
                 {
                     if (contentEncoding == "gzip")
                     {
@@ -191,7 +191,7 @@ namespace Intel
                         {
                             gzip.Write(data, 0, data.Length);
                         }
-                        return tmp;
+                        return tempFile;
                     }
                     output.WriteByte(0x78);
                     output.WriteByte(0x9C);
@@ -208,14 +208,14 @@ namespace Intel
                     uint adler = (b << 16) | a;
                     output.Write(new[] { (byte)(adler >> 24), (byte)(adler >> 16), (byte)(adler >> 8), (byte)adler }, 0, 4);
                 }
-                return tmp;
+                return tempFile;
             }
             catch (Exception e)
             {
                 Trace.TraceError($"Caught Exception: {e}");
-                if (tmp != null && File.Exists(tmp))
+                if (tempFile != null && File.Exists(tempFile))
                 {
-                    File.Delete(tmp);
+                    File.Delete(tempFile);
                 }
                 return null;
             }
