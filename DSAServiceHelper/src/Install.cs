@@ -14,7 +14,7 @@ namespace DSAServiceHelper
         internal int Start(UInt64 sessionId, int downloadCenterRecordId)
         {
             TraceMethodStart($"sessionId: {sessionId}, downloadCenterRecordId: {downloadCenterRecordId}");
-            int result = -1;
+            int result = Common.ERROR_EXIT_CODE;
             InstallDetail installDetail;
             using (DsaClient dsaClient = new DsaClient())
             {
@@ -67,7 +67,7 @@ namespace DSAServiceHelper
                     archiveExtractPath = installationHelper.ExtractArchive(filePath);
                     if (archiveExtractPath == null)
                     {
-                        return -1;
+                        return Common.ERROR_EXIT_CODE;
                     }
                     using (var dsaClient = new DsaClient())
                     {

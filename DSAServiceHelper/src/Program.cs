@@ -23,7 +23,7 @@ namespace DSAServiceHelper
         [STAThread]
         private static int Main(string[] args)
         {
-            var result = -1;
+            var result = Common.ERROR_EXIT_CODE;
             if (args.Length == 0)
             {
                 return result;
@@ -35,14 +35,14 @@ namespace DSAServiceHelper
             DsaSharedCore.Logging.TraceInformation($"Started version {version} with arguments: " + args.Aggregate(new StringBuilder(), (sb, arg) => sb.AppendFormat("{0} ", arg),
                                      sb => sb.Remove(sb.Length - 1, 1).ToString()), typeof(Program));
 
-            if (!Common.IsRequiredDotNetVersionInstalled() && args[0] != "installstartup")
+            if (!Common.IsRequiredDotNetVersionInstalled() && args[0] != Common.INSTALL_LAUNCH_COMMAND)
             {
                 return result;
             }
 
             switch (args[0])
             {
-                case "resolve":
+                case Common.RESOLVE_DOWNLOAD_DIRECTORY_COMMAND:
                     try
                     {
                         if (UInt64.TryParse(args[1], out var sessionId))
@@ -68,7 +68,7 @@ namespace DSAServiceHelper
                     }
 
                     break;
-                case "install":
+                case Common.INSTALL_COMMAND:
                     try
                     {
                         try
@@ -114,10 +114,10 @@ namespace DSAServiceHelper
                     }
 
                     break;
-                case "installstartup":
+                case Common.INSTALL_LAUNCH_COMMAND:
                     try
                     {
-                        Process.Start(Path.Combine(Common.ProgramFilesDir, "Intel\\Driver and Support Assistant", "DSATray.exe"));
+                        Process.Start(Path.Combine(Common.ProgramFilesDir, Common.DSA_INSTALL_DIR, Common.DSA_TRAY_EXE_FILENAME));
 
                         if (Common.IsRequiredDotNetVersionInstalled())
                         {
@@ -132,14 +132,14 @@ namespace DSAServiceHelper
                     }
 
                     break;
-                case "stoptray":
+                case Common.STOP_TRAY_COMMAND:
                     ChannelFactory<ITray> pipeFactory = null;
                     try
                     {
                         var endpoint = new ServiceEndpoint(
                             ContractDescription.GetContract(typeof(ITray)),
                             new NetNamedPipeBinding(NetNamedPipeSecurityMode.None),
-                            new EndpointAddress("net.pipe://localhost/dsatray/tray"));
+                            new EndpointAddress(Common.TRAY_SERVICE_ENDPOINT));
                         using (pipeFactory = new ChannelFactory<ITray>(endpoint))
                         {
                             var proxy = pipeFactory.CreateChannel();
@@ -166,7 +166,7 @@ namespace DSAServiceHelper
                         }
                     }
                     break;
-                case "restartflag":
+                case Common.START_ON_REBOOT_COMMAND:
                     try
                     {
                         Process.Start(Common.IsProdBuild() ? Resources.Resources.DsaUrl : Resources.Resources.DsaBetaUrl);
