@@ -198,7 +198,7 @@ namespace DSATray
         {
             string logDirectory = new SettingsReadController().GetLogDirectory();
 
-            DsaSharedCore.Logging.Initialize(logDirectory, "Tray.log");
+            DsaSharedCore.Logging.Initialize(logDirectory, Common.TRAY_LOG_FILE);
 
             _logInitialized = true;
 
@@ -281,7 +281,7 @@ namespace DSATray
                 _trayCommunicationHost = new ServiceHost(typeof(Tray));
                 // The named pipe uses no transport security. Any local process can call ITray at
                 // this address.
-                _trayCommunicationHost.AddServiceEndpoint(typeof(ITray), new NetNamedPipeBinding(NetNamedPipeSecurityMode.None), "net.pipe://localhost/dsatray/tray");
+                _trayCommunicationHost.AddServiceEndpoint(typeof(ITray), new NetNamedPipeBinding(NetNamedPipeSecurityMode.None), Common.TRAY_SERVICE_ENDPOINT);
                 _trayCommunicationHost.Open();
 
                 DsaSharedCore.Logging.TraceInformation("Tray communication WCF service started", GetType());
