@@ -141,7 +141,7 @@ namespace DSAUpdateService
             this.CanHandleSessionChangeEvent = true;
             this.CanPauseAndContinue = true;
             this.CanShutdown = true;
-            this.ServiceName = "DSAUpdateService";
+            this.ServiceName = Common.DSA_UPDATE_SERVICE_NAME;
         }
 
         private void InitializeEventLog() 
