@@ -3,6 +3,7 @@ using DSAServiceCore.Models;
 using DSASharedCore;
 using DSASharedCore.Controllers;
 using DSASharedCore.Controllers.Computer;
+using DSASharedCore.Helpers;
 using DSASharedCore.Interfaces;
 using DSASharedCore.Models;
 using System;
@@ -217,7 +218,7 @@ namespace DSARestService
         {
             try
             {
-                using var key = RegistryController.GetInstance().GetRegistryKey(Microsoft.Win32.RegistryHive.LocalMachine, "Software\\Intel\\Driver and Support Assistant\\Available Updates", false, false);
+                using var key = RegistryController.GetInstance().GetRegistryKey(Microsoft.Win32.RegistryHive.LocalMachine, Common.IDSA_AVAILABLE_UPDATES_KEY, false, false);
                 // A missing key and an empty key both mean there is no previous scan.
                 if (key == null || key.ValueCount <= 0)
                 {
