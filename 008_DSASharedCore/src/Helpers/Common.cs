@@ -327,8 +327,8 @@ namespace DSASharedCore.Helpers
             const int REQUIRED_VERSION_KEY = 394802;
             // The upper bound is exclusive, so this is true only for releases from the lower bound
             // up to just below this value.
-            const int REQUIRED_VERSION_KEY_461808 = 460798;
-            return releaseKey >= REQUIRED_VERSION_KEY && releaseKey < REQUIRED_VERSION_KEY_461808;
+            const int DOT_NET_47_VERSION_KEY = 460798;
+            return releaseKey >= REQUIRED_VERSION_KEY && releaseKey < DOT_NET_47_VERSION_KEY;
         }
 
         /// <summary>

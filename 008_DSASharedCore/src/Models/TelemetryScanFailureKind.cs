@@ -14,7 +14,7 @@ namespace DSASharedCore.Models
         Unclassified
     }
 
-    public enum TelemetrOptaneRstFailureKindEnum
+    public enum TelemetryOptaneRstFailureKindEnum
     {
         CpuIdFromProcessor,
         FindCpuId,
@@ -45,14 +45,14 @@ namespace DSASharedCore.Models
     /// </summary>
     public class TelemetryOptaneRstFailureKind : BaseDetailValue
     {
-        private readonly TelemetrOptaneRstFailureKindEnum _value;
+        private readonly TelemetryOptaneRstFailureKindEnum _value;
 
         public override string GetValue()
         {
             return _value.ToString();
         }
 
-        public TelemetryOptaneRstFailureKind(TelemetrOptaneRstFailureKindEnum value)
+        public TelemetryOptaneRstFailureKind(TelemetryOptaneRstFailureKindEnum value)
         {
             _value = value;
         }

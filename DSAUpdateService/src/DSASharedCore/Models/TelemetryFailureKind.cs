@@ -25,12 +25,12 @@ namespace DSASharedCore.Models
     /// </summary>
     public class TelemetryOptaneRstFailureKind : BaseDetailValue
     {
-        private readonly TelemetrOptaneRstFailureKindEnum _value;
+        private readonly TelemetryOptaneRstFailureKindEnum _value;
         public override String GetValue()
         {
             return _value.ToString();
         }
-        public TelemetryOptaneRstFailureKind(TelemetrOptaneRstFailureKindEnum value)
+        public TelemetryOptaneRstFailureKind(TelemetryOptaneRstFailureKindEnum value)
         {
             _value = value;
         }
@@ -69,7 +69,7 @@ namespace DSASharedCore.Models
         Unclassified
 
     }
-    public enum TelemetrOptaneRstFailureKindEnum
+    public enum TelemetryOptaneRstFailureKindEnum
     {
         CpuIdFromProcessor,
         FindCpuId,
