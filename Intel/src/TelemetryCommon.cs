@@ -76,7 +76,7 @@ namespace Intel
 			// still deserialises to null through the "as" cast.
 			if (string.IsNullOrEmpty(options))
 			{
-				return new TelemetryOptions { PostDeviceIdType = "default", PostUserIdType = "default" };
+				return new TelemetryOptions { PostDeviceIdType = TelemetryOptions.IdTypeDefault, PostUserIdType = TelemetryOptions.IdTypeDefault };
 			}
 			var serializer = new DataContractJsonSerializer(typeof(TelemetryOptions), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
 			var stream = new MemoryStream(Encoding.UTF8.GetBytes(options));
@@ -87,7 +87,7 @@ namespace Intel
 			catch (Exception e)
 			{
 				Trace.TraceError($"Caught Exception: {e}");
-				return new TelemetryOptions { PostDeviceIdType = "default", PostUserIdType = "default" };
+				return new TelemetryOptions { PostDeviceIdType = TelemetryOptions.IdTypeDefault, PostUserIdType = TelemetryOptions.IdTypeDefault };
 			}
 			finally
 			{
