@@ -261,7 +261,7 @@ namespace DSARestService
             DsaSharedCore.Logging.TraceInformation(String.Format("{0} Received {1} request for '{2}' from {3}", requestId, httpRequest.HttpMethod, GetBase64(httpRequest.RawUrl), GetBase64(httpRequest.UserAgent)), GetType());
 
             //Check for GetTestImage
-            if (httpRequest.Url.AbsolutePath.ToLowerInvariant() == "/intel/test.png")
+            if (httpRequest.Url.AbsolutePath.ToLowerInvariant() == BASE_API_PATH + "test.png")
             {
                 context.Response.ContentType = "image/png";
                 context.Response.AddHeader("Cache-Control", "no-cache, no-store");
