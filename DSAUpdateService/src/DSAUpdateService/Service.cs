@@ -218,8 +218,8 @@ namespace DSAUpdateService
                         { TelemetryEventDetail.UpdateLatestVersion, new TelemetryStringValue(latestVersion.VersionNumber.ToString()) }
                     };
                     // On success the method returns before cleanup and before scheduling the next
-                    // poll. The installer started from the downloaded file may still be running, and no
-                    // further poll is queued in this process.
+                    // poll. The installer started from the downloaded file may still be running, and
+                    // no further poll is queued in this process.
                     if (result == SelfUpdateResult.Success)
                     {
                         LoggingBaseClass.TraceMethodEnd(GetType(), result);
